@@ -1,0 +1,392 @@
+using GameNetcodeStuff;
+using LethalZero.Config;
+using System;
+using System.Collections;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.HighDefinition;
+using Object = UnityEngine.Object;
+
+namespace LethalZero.UI;
+
+internal static class TimeStop
+{
+    private const float HaltScale = 0.01f; // never exactly zero
+    private const float VignetteIntensity = 0.45f;
+    private const float VignettePulse = 0.3f;
+
+    private static bool active;
+    private static bool audioPaused;
+    private static int generation;
+    private static float savedScale = 1f;
+    private static System.Action release;
+
+    private static Volume volume;
+    private static Vignette vignette;
+
+    internal static bool Active => active;
+
+    internal static IEnumerator Run(float hold, System.Action onHalt, System.Action<float> onHold = null, System.Action onRelease = null)
+    {
+        // The generation is taken before Release, so the earlier stop's release callback runs
+        // first and that earlier loop then sees a newer generation and exits without restoring
+        // anything.
+        var gen = ++generation;
+
+        Release();
+        release = onRelease;
+
+        // While a stop is already active, savedScale keeps the rate from before the first one. A
+        // rate at or below HaltScale is never saved as the rate to return to; 1 is used instead.
+        if (!active)
+        {
+            // Nested stops must not lose the real rate: keep whichever one was saved first.
+            savedScale = Time.timeScale > HaltScale ? Time.timeScale : 1f;
+            active = true;
+        }
+
+        PrepareVolume();
+        Time.timeScale = HaltScale;
+        if (volume != null) volume.weight = 1f;
+
+        if (ZeroConfig.TimeStopSilence.Value)
+        {
+            AudioListener.pause = true;
+            audioPaused = true;
+        }
+
+        try { onHalt?.Invoke(); }
+        catch (Exception e) { Plugin.Log.LogError($"Time stop callback failed: {e}"); }
+
+        // Real time, because scaled time barely moves at HaltScale: a 2 s hold would otherwise
+        // last about 200 s.
+        var started = Time.realtimeSinceStartup;
+        while (true)
+        {
+            // A newer stop or a cancel owns the restore now.
+            if (gen != generation) yield break;
+
+            var elapsed = Time.realtimeSinceStartup - started;
+            if (elapsed >= hold) break;
+
+            if (onHold != null)
+            {
+                try { onHold(elapsed); }
+                catch (Exception e)
+                {
+                    Plugin.Log.LogError($"Time stop callback failed: {e}");
+                    // A failing hold callback is dropped, but the hold still runs its full length.
+                    onHold = null;
+                }
+            }
+
+            yield return null;
+        }
+
+        Restore();
+    }
+
+    internal static void Pulse(float amount)
+    {
+        // Intensity ranges from 0.45 at rest to 0.75 at amount 1. Amounts outside 0..1 are
+        // clamped.
+        if (vignette != null) vignette.intensity.Override(VignetteIntensity + VignettePulse * Mathf.Clamp01(amount));
+    }
+
+    internal static void Cancel()
+    {
+        if (!active) return;
+        // Bumping the generation makes the running coroutine exit on its next frame instead of
+        // restoring a second time.
+        generation++;
+        Restore();
+    }
+
+    private static void Restore()
+    {
+        Time.timeScale = savedScale;
+
+        if (audioPaused)
+        {
+            AudioListener.pause = false;
+            audioPaused = false;
+        }
+
+        if (volume != null) volume.weight = 0f;
+        Pulse(0f);
+        active = false;
+        // The release callback runs last, so it sees the time scale, audio and volume already
+        // restored.
+        Release();
+    }
+
+    private static void Release()
+    {
+        var action = release;
+        release = null;
+
+        try { action?.Invoke(); }
+        catch (Exception e) { Plugin.Log.LogError($"Time stop callback failed: {e}"); }
+    }
+
+    private static void PrepareVolume()
+    {
+        try
+        {
+            if (volume == null)
+            {
+                var go = new GameObject("LethalZero.TimeStopVolume");
+                Object.DontDestroyOnLoad(go);
+                volume = go.AddComponent<Volume>();
+                volume.isGlobal = true;
+                // The high priority lets it override the game's own global volumes. Its weight
+                // stays 0 until a stop sets it to 1.
+                volume.priority = 10000f;
+                volume.weight = 0f;
+
+                var profile = ScriptableObject.CreateInstance<VolumeProfile>();
+
+                var color = profile.Add<ColorAdjustments>(true);
+                color.contrast.Override(25f);
+
+                try
+                {
+                    var curves = profile.Add<ColorCurves>(true);
+                    var end = new Vector2(0f, 1f);
+                    // On this curve 0.5 leaves saturation alone and 0 removes it. Only hues from
+                    // 0.725 to 0.78 keep full colour, with ramps from 0.69 and to 0.82. All other
+                    // hues go grey.
+                    curves.hueVsSat.Override(new TextureCurve(new[]
+                    {
+                        new Keyframe(0.0f, 0f),
+                        new Keyframe(0.690f, 0f),
+                        new Keyframe(0.725f, 0.5f),
+                        new Keyframe(0.780f, 0.5f),
+                        new Keyframe(0.820f, 0f),
+                        new Keyframe(1.0f, 0f),
+                    }, 0f, true, ref end));
+                }
+                catch (Exception e)
+                {
+                    // Without the choice of hue, every colour is drained.
+                    Plugin.Log.LogWarning($"Time stop: could not keep the hand's violet ({e.Message}); draining every colour.");
+                    color.saturation.Override(-100f);
+                }
+
+                vignette = profile.Add<Vignette>(true);
+                vignette.intensity.Override(VignetteIntensity);
+                vignette.color.Override(Color.black);
+
+                volume.sharedProfile = profile;
+            }
+
+            var active = Object.FindObjectsOfType<Volume>().FirstOrDefault(v => v != volume && v.isGlobal);
+            // Takes the layer of another global volume, so cameras that filter volumes by layer
+            // pick this one up too.
+            if (active != null) volume.gameObject.layer = active.gameObject.layer;
+        }
+        catch (Exception e)
+        {
+            Plugin.Log.LogWarning($"Time stop colour effect unavailable: {e.Message}");
+        }
+    }
+}
+
+// The Witch's fog: one ball of it, pinned to the victim's heart and carried where they go. It begins
+// thin and nearly dispelled, then thickens and closes in as the hand closes.
+internal static class WitchFog
+{
+    private const float Reach = 12f;
+    private const float Thickest = 0.05f; // metres of clear air wherever it stands thickest
+    private const float PocketAtFirst = 11f; // where it begins, nearly dispelled
+    private const float ClosesBy = 1.8f; // seconds for the pocket to close in
+    private const float GathersBy = 1.2f; // ...and for the fog itself to thicken behind it
+    private const float PocketPerBeat = 0.2f; // what each beat of the heart lets through
+
+    private const float WispRepeats = 4f;
+
+    /// <summary>
+    /// About 2.937 m. Over 0.1–1.8 s the pocket shrinks from 11 m to this. A full heartbeat takes
+    /// 0.2 m more, never below 0.5 m.
+    /// </summary>
+    private static readonly float PocketClosed = 2.9f * Mathf.Cos(12f * Mathf.Deg2Rad) + 0.1f;
+    private static readonly Vector3 WispDrift = new Vector3(0.03f, 0.012f, -0.02f);
+
+    private static GameObject root;
+    private static LocalVolumetricFog fog;
+    private static PlayerControllerB victim;
+    private static Texture3D wisps;
+
+    internal static void Show(PlayerControllerB taken)
+    {
+        // Only one fog exists at a time. A null victim just clears the old one.
+        Hide();
+        if (taken == null) return;
+
+        try
+        {
+            victim = taken;
+            root = new GameObject("LethalZero.WitchFog");
+
+            // Built switched off and switched on once it is fully set up.
+            root.SetActive(false);
+            root.transform.rotation = Quaternion.Euler(0f, taken.transform.eulerAngles.y + 35f, 0f);
+
+            fog = root.AddComponent<LocalVolumetricFog>();
+
+            fog.parameters.albedo = Color.black;
+            fog.parameters.anisotropy = 0f;
+
+            fog.parameters.blendingMode = LocalVolumetricFogBlendingMode.Additive;
+            fog.parameters.invertFade = true;
+            fog.parameters.falloffMode = LocalVolumetricFogFalloffMode.Linear;
+            fog.parameters.maskMode = LocalVolumetricFogMaskMode.Texture;
+            fog.parameters.volumeMask = Wisps();
+            fog.parameters.textureTiling = Vector3.one * WispRepeats;
+            // This compensates for the time scale at the moment of Show. At HaltScale the drift is
+            // 100 times faster, so it keeps its on-screen pace. It is not updated later.
+            fog.parameters.textureScrollingSpeed = WispDrift / Mathf.Max(Time.timeScale, 0.001f);
+
+            // What it is a moment before anyone is touched.
+            Animate(0f, 0f);
+            root.SetActive(true);
+        }
+        catch (Exception e)
+        {
+            // Cosmetic: the grab itself must still land.
+            Plugin.Log.LogWarning("The Witch's fog could not be shown: " + e.Message);
+            Hide();
+        }
+    }
+
+    internal static void Animate(float clipSeconds, float heartPulse)
+    {
+        if (root == null) return;
+        // A destroyed player also compares equal to null here.
+        if (victim == null)
+        {
+            // Nothing is tied to it any more, so the fog goes too.
+            Hide();
+            return;
+        }
+
+        var t = clipSeconds;
+        root.transform.position = WitchHand.Heart(victim);
+
+        var size = WitchHand.Size(victim);
+
+        // The clear pocket closes in over time and opens a little with each beat.
+        var pocket = Mathf.Lerp(PocketAtFirst, PocketClosed, Smooth(0.1f, ClosesBy, t));
+        pocket = Mathf.Max(0.5f, pocket - PocketPerBeat * Mathf.Clamp01(heartPulse));
+
+        // The fade is the share of the box taken by the pocket edge: about 0.042 at 11 m and about
+        // 0.378 when closed.
+        var pocketFade = Mathf.Clamp((Reach - pocket) / (2f * Reach), 0.01f, 0.5f);
+        fog.parameters.size = Vector3.one * (2f * Reach * size);
+        fog.parameters.positiveFade = Vector3.one * pocketFade;
+        fog.parameters.negativeFade = Vector3.one * pocketFade;
+
+        // Within that pocket the fog thickens: thin at first, opaque by the time it closes in.
+        var thickness = Smooth(0f, GathersBy, t);
+        // At t = 0 the clear path is 100 × size metres, so the fog is almost invisible. From 1.2 s
+        // it is 0.05 × size.
+        fog.parameters.meanFreePath = Thickest * size / Mathf.Max(thickness, 0.0005f);
+    }
+
+    internal static void Hide()
+    {
+        if (root != null) Object.Destroy(root);
+        root = null;
+        fog = null;
+        victim = null;
+    }
+
+    private static float Smooth(float from, float to, float x)
+    {
+        x = Mathf.Clamp01((x - from) / (to - from));
+        return x * x * (3f - 2f * x);
+    }
+
+    // Soft value noise that tiles.
+    private static Texture3D Wisps()
+    {
+        if (wisps != null) return wisps;
+
+        const int cells = 32;
+        var rng = new System.Random(1107); // fixed seed: the same smoke every game
+
+        // Two octaves of noise.
+        var low = Lattice(rng, 4);
+        // Both lattices come from one seeded generator, so this draw order is part of the fixed
+        // pattern.
+        var high = Lattice(rng, 8);
+
+        var pixels = new Color32[cells * cells * cells];
+        for (var z = 0; z < cells; z++)
+        {
+            for (var y = 0; y < cells; y++)
+            {
+                for (var x = 0; x < cells; x++)
+                {
+                    var u = (x + 0.5f) / cells;
+                    var v = (y + 0.5f) / cells;
+                    var w = (z + 0.5f) / cells;
+
+                    var density = 0.68f * Sample(low, 4, u, v, w) + 0.32f * Sample(high, 8, u, v, w);
+                    // Remaps 0.28–0.72 to 0–1. Alpha then runs from 0.12 to 1, bytes 31 to 255.
+                    density = Mathf.Clamp01((density - 0.28f) / 0.44f);
+
+                    // Floor of 0.12: the fog is still thinly there in the gaps between the wisps.
+                    var a = 0.12f + 0.88f * Smooth01(density);
+                    pixels[(z * cells + y) * cells + x] = new Color32(255, 255, 255, (byte)Mathf.RoundToInt(a * 255f));
+                }
+            }
+        }
+
+        // Repeat, so it tiles and scrolls past its edge.
+        wisps = new Texture3D(cells, cells, cells, TextureFormat.RGBA32, false)
+        {
+            name = "LethalZero.WitchFogWisps",
+            wrapMode = TextureWrapMode.Repeat,
+            filterMode = FilterMode.Bilinear,
+            hideFlags = HideFlags.HideAndDontSave,
+        };
+
+        wisps.SetPixels32(pixels);
+        wisps.Apply(updateMipmaps: false, makeNoLongerReadable: false);
+        return wisps;
+    }
+
+    private static float[] Lattice(System.Random rng, int cells)
+    {
+        var lattice = new float[cells * cells * cells];
+        for (var i = 0; i < lattice.Length; i++) lattice[i] = (float)rng.NextDouble();
+        return lattice;
+    }
+
+    private static float Sample(float[] lattice, int cells, float u, float v, float w)
+    {
+        float At(int ix, int iy, int iz) =>
+            lattice[((((iz % cells) + cells) % cells) * cells + (((iy % cells) + cells) % cells)) * cells + (((ix % cells) + cells) % cells)];
+
+        var fx = u * cells;
+        var fy = v * cells;
+        var fz = w * cells;
+
+        int x0 = Mathf.FloorToInt(fx), y0 = Mathf.FloorToInt(fy), z0 = Mathf.FloorToInt(fz);
+        var tx = Ease(fx - x0);
+        var ty = Ease(fy - y0);
+        var tz = Ease(fz - z0);
+
+        float Lerp2(float a, float b, float t) => Mathf.Lerp(a, b, t);
+
+        var z = Lerp2(Lerp2(At(x0, y0, z0), At(x0 + 1, y0, z0), tx), Lerp2(At(x0, y0 + 1, z0), At(x0 + 1, y0 + 1, z0), tx), ty);
+        var z1 = Lerp2(Lerp2(At(x0, y0, z0 + 1), At(x0 + 1, y0, z0 + 1), tx), Lerp2(At(x0, y0 + 1, z0 + 1), At(x0 + 1, y0 + 1, z0 + 1), tx), ty);
+        return Mathf.Lerp(z, z1, tz);
+    }
+
+    private static float Ease(float k) => k * k * (3f - 2f * k);
+
+    private static float Smooth01(float t) => t * t * (3f - 2f * t);
+}
