@@ -640,7 +640,7 @@ namespace LethalZero.Loop {
 
             byte[] itemSync = ShipRestorer.BuildItemSync(spawned, vehicle);
             ZeroNet.SendToClients("LethalZero/ItemSync", itemSync);
-            yield return ShipRestorer.ApplyItemSync(itemSync, cp, waitForSpawn: true);
+            yield return ShipRestorer.ApplyItemSync(itemSync, cp, isServer: true);
             ShipRestorer.Server_RestoreRadarTarget(sor, cp);
 
             yield return fast ? Settle(0.15f) : new WaitForSeconds(0.4f);
@@ -682,7 +682,7 @@ namespace LethalZero.Loop {
             // readable checkpoint.
             byte[] sync = r.ReadBytes((int)(r.BaseStream.Length - r.BaseStream.Position));
             if (Checkpoint == null) return;
-            Runner.StartCoroutine(ShipRestorer.ApplyItemSync(sync, Checkpoint, waitForSpawn: false));
+            Runner.StartCoroutine(ShipRestorer.ApplyItemSync(sync, Checkpoint, isServer: false));
         }
 
         static void Client_OnRewindEnd(int loop, bool relanding) {

@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using Example;
+using GameNetcodeStuff;
+using HarmonyLib;
+using Unity.Netcode;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LethalZero.Tests
+{
+    /// <summary>
+    /// One game as the example starts it: the world, the plug-in loaded through BepInEx's loader, a host session.
+    /// Each test gets a fresh one; the engine, the patches and the config are reset first.
+    /// </summary>
+    internal sealed class Game : IDisposable
+    {
+        internal readonly World World;
+        internal readonly Commands Commands;
+        internal readonly List<string> Log = new List<string>();
+        private readonly string configDir = Path.Combine(Path.GetTempPath(), "lethalzero-tests-" + Guid.NewGuid().ToString("N"));
+
+        internal Game(bool spawnContents = true)
+        {
+            Engine.Reset();
+            new Harmony("LethalZero").UnpatchAll("LethalZero");
+            Paths.ConfigPath = configDir;
+            Logger.ConsoleLevel = LogLevel.None;
+            Logger.LogWritten += OnLog;
+            World = new World();
+            Chainloader.LoadPlugins(typeof(Plugin).Assembly.Location);
+            NetworkManager.Singleton.StartHost();
+            if (spawnContents) World.SpawnShipContents();
+            Commands = new Commands(World, seconds => Engine.Advance(seconds));
+            Engine.Step();
+        }
+
+        private void OnLog(LogLevel level, string source, string text) => Log.Add(text);
+
+        internal static PlayerControllerB Me => GameNetworkManager.Instance.localPlayerController;
+
+        internal void Run(params string[] lines)
+        {
+            foreach (string line in lines) Commands.Run(line);
+        }
+
+        internal bool Logged(string part) => Log.Any(l => l.Contains(part));
+
+        internal void Config(string key, string value) => Run($"config {key} {value}");
+
+        /// <summary>Lands on the current moon and waits until the doors are open.</summary>
+        internal void Land() => Run("lever", "wait 6");
+
+        public void Dispose()
+        {
+            Logger.LogWritten -= OnLog;
+            Engine.Reset();
+            if (Directory.Exists(configDir)) Directory.Delete(configDir, true);
+        }
+    }
+}
