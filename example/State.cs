@@ -45,8 +45,9 @@ namespace Example
             Console.WriteLine($"{me.playerUsername}: health {me.health}, {place}, at {me.transform.position}, slot {me.currentItemSlot}");
             Image screen = UnityEngine.Object.FindObjectsOfType<Canvas>().Where(c => c.renderMode == RenderMode.ScreenSpaceOverlay)
                 .Select(c => c.GetComponentInChildren<Image>()).FirstOrDefault(i => i != null);
-            Console.WriteLine($"screen {(screen != null ? $"black {screen.color.a * 100f:0}%" : "clear")}; sound volume {AudioListener.volume:0.00}{(AudioListener.pause ? " (paused)" : "")}, low-pass {world.Hud.audioListenerLowPass.cutoffFrequency:0} Hz; time scale {Time.timeScale:0.00}");
-            Console.WriteLine($"loop {Loop("LoopNumber")}{((bool)(Loop("IsRewinding") ?? false) ? " (rewinding)" : "")}; moon scrap: {string.Join("; ", RoundManager.Instance.generatedScrap)}; first enemy at hour {RoundManager.Instance.firstEnemySpawnHour:0.000}");
+            Console.WriteLine($"screen {(screen != null ? $"black {screen.color.a * 100f:0}%" : "clear")}{(GameObject.Find("LethalZero.WitchHand") != null ? ", the Witch's hand shown" : "")}; sound volume {AudioListener.volume:0.00}{(AudioListener.pause ? " (paused)" : "")}, low-pass {world.Hud.audioListenerLowPass.cutoffFrequency:0} Hz; time scale {Time.timeScale:0.00}");
+            object checkpoint = Loop("Checkpoint");
+            Console.WriteLine($"checkpoint {(checkpoint == null ? "none" : $"seed {checkpoint.GetType().GetField("Seed", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(checkpoint)}")}; loop {Loop("LoopNumber")}{((bool)(Loop("IsRewinding") ?? false) ? " (rewinding)" : "")}; moon scrap: {string.Join("; ", RoundManager.Instance.generatedScrap)}; first enemy at hour {RoundManager.Instance.firstEnemySpawnHour:0.000}");
         }
 
         private static int CheckpointSlot(GrabbableObject g) =>

@@ -183,6 +183,17 @@ namespace Unity.Netcode
             DespawnLocally(destroy);
         }
 
+        /// <summary>A spawned object destroyed on the server (its scene unloaded, say) is gone for every peer.</summary>
+        private void OnDestroy()
+        {
+            NetworkManager nm = NetworkManager.Singleton;
+            if (!IsSpawned || nm == null) return;
+            if (nm.IsServer) nm.Link?.SendDespawn(NetworkObjectId);
+            IsSpawned = false;
+            nm.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
+            nm.SpawnManager.SpawnedObjectsList.Remove(this);
+        }
+
         internal void DespawnLocally(bool destroy)
         {
             NetworkManager nm = NetworkManager.Singleton;

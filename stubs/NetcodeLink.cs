@@ -49,7 +49,13 @@ namespace Unity.Netcode
             catch (SocketException) { return null; }
             var link = new NetcodeLink(manager, null);
             link.peers.Add(new Peer { Id = NetworkManager.ServerClientId, Socket = socket, Stream = socket.GetStream() });
-            return link;
+            // The host's welcome names this machine's client id; nothing can be sent before it.
+            for (int i = 0; i < 500 && manager.LocalClientId == NetworkManager.ServerClientId; i++)
+            {
+                link.Pump();
+                System.Threading.Thread.Sleep(10);
+            }
+            return manager.LocalClientId != NetworkManager.ServerClientId ? link : null;
         }
 
         internal void Close()

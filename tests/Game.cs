@@ -53,6 +53,23 @@ namespace LethalZero.Tests
 
         internal bool Logged(string part) => Log.Any(l => l.Contains(part));
 
+        internal int Count(string part) => Log.Count(l => l.Contains(part));
+
+        /// <summary>What the example prints to the console while it runs these lines.</summary>
+        internal string Output(params string[] lines)
+        {
+            TextWriter was = Console.Out;
+            var text = new StringWriter();
+            Console.SetOut(text);
+            try { Run(lines); }
+            finally { Console.SetOut(was); }
+            return text.ToString();
+        }
+
+        /// <summary>The items in the ship room, as a player sees them.</summary>
+        internal static GrabbableObject[] ShipItems() =>
+            UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Where(g => g.isInShipRoom && g is not ClipboardItem).ToArray();
+
         internal void Config(string key, string value) => Run($"config {key} {value}");
 
         /// <summary>Lands on the current moon and waits until the doors are open.</summary>
