@@ -27,7 +27,9 @@ namespace LethalZero.Tests
         internal readonly List<string> Log = new List<string>();
         private readonly string configDir = Path.Combine(Path.GetTempPath(), "lethalzero-tests-" + Guid.NewGuid().ToString("N"));
 
-        internal Game(bool spawnContents = true)
+        /// <param name="host">A port crewmates can join on.</param>
+        /// <param name="join">The port of a host to join as a crewmate.</param>
+        internal Game(bool spawnContents = true, int host = 0, int join = 0)
         {
             Engine.Reset();
             new Harmony("LethalZero").UnpatchAll("LethalZero");
@@ -36,8 +38,9 @@ namespace LethalZero.Tests
             Logger.LogWritten += OnLog;
             World = new World();
             Chainloader.LoadPlugins(typeof(Plugin).Assembly.Location);
-            NetworkManager.Singleton.StartHost();
-            if (spawnContents) World.SpawnShipContents();
+            if (join > 0) Assert.True(NetworkManager.Singleton.StartClient(join));
+            else NetworkManager.Singleton.StartHost(host);
+            if (spawnContents && join == 0) World.SpawnShipContents();
             Commands = new Commands(World, seconds => Engine.Advance(seconds));
             Engine.Step();
         }
