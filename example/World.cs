@@ -69,11 +69,10 @@ namespace Example
             return go;
         }
 
-        /// <summary>A prefab: kept out of the scenes, registered so a crewmate can spawn it too.</summary>
+        /// <summary>A prefab: kept out of the scenes once built, registered so a crewmate can spawn it too.</summary>
         private GameObject Prefab(string name)
         {
             GameObject go = Net(name);
-            go.SetActive(false);
             prefabs.Add(go);
             NetworkManager.Singleton.AddNetworkPrefab(go);
             return go;
@@ -303,7 +302,6 @@ namespace Example
             Round.playerSpawnPositions = new Transform[4];
             GameObject body = new GameObject("DeadBody");
             body.AddComponent<DeadBodyInfo>();
-            body.SetActive(false);
             prefabs.Add(body);
             for (int i = 0; i < 4; i++)
             {
