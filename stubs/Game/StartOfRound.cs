@@ -379,7 +379,8 @@ public class StartOfRound : NetworkBehaviour
     public void SyncSuitsServerRpc()
     {
         if (ServerRpcSkip(nameof(SyncSuitsServerRpc))) return;
-        UnlockableSuit[] suits = FindObjectsOfType<UnlockableSuit>();
+        // A suit despawned this frame is gone, though it is destroyed only at the frame's end.
+        UnlockableSuit[] suits = System.Array.FindAll(FindObjectsOfType<UnlockableSuit>(), s => s.IsSpawned);
         suitsPlaced = suits.Length;
         for (int i = 0; i < suits.Length && suitPositions != null; i++)
             suits[i].transform.position = suitPositions[Mathf.Min(i, suitPositions.Length - 1)].position;
