@@ -13,12 +13,19 @@ namespace LethalZero.Tests
     {
         private static bool Joined() => Game.Me != null && Game.Me.playerClientId == 1;
 
+        /// <summary>The example hosting in another process, ready for this one to join.</summary>
+        private static Peer HostElsewhere(out int port)
+        {
+            port = Peer.FreePort();
+            var host = new Peer("--host", port.ToString());
+            Assert.True(Peer.Until(() => host.Saw("Hosting")));
+            return host;
+        }
+
         [Fact]
         public void CrewmateReceivesAndPinsTheCheckpoint()
         {
-            int port = Peer.FreePort();
-            using var host = new Peer("--host", port.ToString());
-            Assert.True(Peer.Until(() => host.Saw("Hosting")));
+            using var host = HostElsewhere(out int port);
             using var game = new Game(join: port);
             Assert.True(Peer.Until(Joined));
             host.Send("lever");
@@ -31,9 +38,7 @@ namespace LethalZero.Tests
         [Fact]
         public void CrewmateFollowsTheHostsReturnByDeath()
         {
-            int port = Peer.FreePort();
-            using var host = new Peer("--host", port.ToString());
-            Assert.True(Peer.Until(() => host.Saw("Hosting")));
+            using var host = HostElsewhere(out int port);
             using var game = new Game(join: port);
             Assert.True(Peer.Until(Joined));
             host.Send("lever");
@@ -54,9 +59,7 @@ namespace LethalZero.Tests
         [Fact]
         public void WitchsHandPassesToACrewmateListeningNearby()
         {
-            int port = Peer.FreePort();
-            using var host = new Peer("--host", port.ToString());
-            Assert.True(Peer.Until(() => host.Saw("Hosting")));
+            using var host = HostElsewhere(out int port);
             using var game = new Game(join: port);
             Assert.True(Peer.Until(Joined));
             host.Send("lever", "wait 8", "config TabooListenerChance 1", "chat return by death", "wait 6", "chat return by death");
