@@ -93,12 +93,12 @@ namespace LethalZero.Tests
         }
 
         [Fact]
-        public void HostWithAnotherProtocolIsFollowedWithoutRestoring()
+        public async System.Threading.Tasks.Task HostWithAnotherProtocolIsFollowedWithoutRestoring()
         {
             int port = Peer.FreePort();
             var accepting = RawPeer.Host(port);
             using var game = new Game(join: port);
-            using RawPeer host = accepting.Result;
+            using RawPeer host = await accepting;
             for (int i = 0; i < 2; i++) host.Named("LethalZero/Checkpoint", w => w.Write(1));
             host.Named("LethalZero/RewindBegin", w => w.Write(2));
             Assert.True(Peer.Until(() => LoopManager.IsRewinding));

@@ -8,7 +8,6 @@ namespace UnityEngine
     public static class AudioSettings
     {
         public static double dspTime => Time.real;
-        public static int outputSampleRate => 48000;
     }
 
     public sealed class AudioClip : Object
@@ -39,14 +38,6 @@ namespace UnityEngine
             Array.Copy(data, 0, this.data, start, Math.Min(data.Length, this.data.Length - start));
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int start = offsetSamples * channels;
-            if (start < 0 || start > this.data.Length) return false;
-            Array.Copy(this.data, start, data, 0, Math.Min(data.Length, this.data.Length - start));
-            return true;
-        }
     }
 
     public class AudioSource : Behaviour
@@ -57,13 +48,7 @@ namespace UnityEngine
         public float volume = 1f;
         public float pitch = 1f;
         public bool loop;
-        public bool mute;
-        public float spatialBlend;
-        public bool playOnAwake = true;
         public bool ignoreListenerVolume;
-        public AudioClip LastOneShot { get; private set; }
-        public float LastOneShotVolume { get; private set; }
-        public int OneShotCount { get; private set; }
 
         bool playing, paused, ignorePause;
         float position;     // while running, the position at anchorDsp
@@ -125,29 +110,6 @@ namespace UnityEngine
             Rerun();
         }
 
-        public void Pause()
-        {
-            Resync();
-            if (playing) paused = true;
-            Rerun();
-        }
-
-        public void UnPause()
-        {
-            Resync();
-            paused = false;
-            Rerun();
-        }
-
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
-
-        public void PlayOneShot(AudioClip clip, float volumeScale)
-        {
-            LastOneShot = clip;
-            LastOneShotVolume = volumeScale;
-            OneShotCount++;
-        }
-
         // Brings the position up to the DSP clock; a clip that ran out stops (or wraps when looping).
         internal void Resync()
         {
@@ -189,6 +151,5 @@ namespace UnityEngine
     public class AudioLowPassFilter : Behaviour
     {
         public float cutoffFrequency = 5000f;
-        public float lowpassResonanceQ = 1f;
     }
 }

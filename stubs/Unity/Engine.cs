@@ -2,7 +2,6 @@
 // Application, and Engine, the small driver the example and the tests call to step frames.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using UnityEngine.SceneManagement;
 
@@ -16,12 +15,9 @@ namespace UnityEngine
         static float scale = 1f;
 
         public static float time => (float)scaled;
-        public static double timeAsDouble => scaled;
         public static float deltaTime { get; internal set; }
-        public static float unscaledTime => (float)real;
         public static float unscaledDeltaTime { get; internal set; }
         public static float realtimeSinceStartup => (float)real;
-        public static double realtimeSinceStartupAsDouble => real;
         public static int frameCount { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get => scale; set => scale = Math.Max(0f, value); }
@@ -48,19 +44,7 @@ namespace UnityEngine
     public static class Application
     {
         public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.BelowNormal;
-        public static bool isPlaying => true;
-        public static int targetFrameRate { get; set; } = -1;
         public static string version => "1.0";
-
-        public static string persistentDataPath
-        {
-            get
-            {
-                var path = Path.Combine(Path.GetTempPath(), "unity-stand-in", "persistent");
-                Directory.CreateDirectory(path);
-                return path;
-            }
-        }
     }
 
     // The driver: each Step is one frame of the player loop.

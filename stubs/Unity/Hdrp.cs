@@ -12,13 +12,7 @@ namespace UnityEngine.Rendering
         public bool isGlobal = true;
         public float priority;
         public float weight = 1f;
-        public float blendDistance;
         public VolumeProfile sharedProfile;
-        VolumeProfile instance;
-
-        // The engine would hand out a copy of the shared profile; here it is the shared one until set.
-        public VolumeProfile profile { get => instance ?? sharedProfile; set => instance = value; }
-        public bool HasInstantiatedProfile() => instance != null;
     }
 
     public class VolumeProfile : ScriptableObject
@@ -36,20 +30,10 @@ namespace UnityEngine.Rendering
         }
 
         public bool Has<T>() where T : VolumeComponent => components.Any(c => c is T);
-
-        public bool TryGet<T>(out T component) where T : VolumeComponent
-        {
-            component = components.OfType<T>().FirstOrDefault();
-            return component != null;
-        }
-
-        public void Remove<T>() where T : VolumeComponent => components.RemoveAll(c => c is T);
     }
 
     public class VolumeComponent : ScriptableObject
     {
-        public bool active = true;
-
         public IEnumerable<VolumeParameter> parameters => GetType()
             .GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
             .Where(f => typeof(VolumeParameter).IsAssignableFrom(f.FieldType))
@@ -128,24 +112,6 @@ namespace UnityEngine.Rendering
             this.loop = loop;
             this.bounds = bounds;
         }
-
-        public int length => keys.Length;
-        public Keyframe this[int index] => keys[index];
-
-        public float Evaluate(float time)
-        {
-            if (keys.Length == 0) return zeroValue;
-            if (time <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Length; i++)
-            {
-                if (time > keys[i].time) continue;
-                var a = keys[i - 1];
-                var b = keys[i];
-                float span = b.time - a.time;
-                return span <= 0f ? b.value : Mathf.LerpUnclamped(a.value, b.value, (time - a.time) / span);
-            }
-            return keys[keys.Length - 1].value;
-        }
     }
 }
 
@@ -153,19 +119,13 @@ namespace UnityEngine.Rendering.HighDefinition
 {
     public sealed class ColorAdjustments : VolumeComponent
     {
-        public FloatParameter postExposure = new FloatParameter(0f);
         public ClampedFloatParameter contrast = new ClampedFloatParameter(0f, -100f, 100f);
-        public ColorParameter colorFilter = new ColorParameter(Color.white);
-        public ClampedFloatParameter hueShift = new ClampedFloatParameter(0f, -180f, 180f);
         public ClampedFloatParameter saturation = new ClampedFloatParameter(0f, -100f, 100f);
     }
 
     public sealed class ColorCurves : VolumeComponent
     {
-        public TextureCurveParameter hueVsHue = new TextureCurveParameter(Flat(0.5f));
         public TextureCurveParameter hueVsSat = new TextureCurveParameter(Flat(0.5f));
-        public TextureCurveParameter satVsSat = new TextureCurveParameter(Flat(0.5f));
-        public TextureCurveParameter lumVsSat = new TextureCurveParameter(Flat(0.5f));
 
         static TextureCurve Flat(float zero)
         {
@@ -178,7 +138,6 @@ namespace UnityEngine.Rendering.HighDefinition
     {
         public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
         public ColorParameter color = new ColorParameter(Color.black);
-        public ClampedFloatParameter smoothness = new ClampedFloatParameter(0.2f, 0.01f, 1f);
     }
 
     public enum LocalVolumetricFogBlendingMode { Overwrite, Additive, Multiply, Min, Max }

@@ -6,11 +6,6 @@ namespace UnityEngine.InputSystem
 
     public sealed class InputAction
     {
-        public string name;
-        public InputActionPhase phase = InputActionPhase.Waiting;
-
-        public InputAction(string name = null) => this.name = name;
-
         public struct CallbackContext
         {
             public InputActionPhase phase;
@@ -22,9 +17,7 @@ namespace UnityEngine.InputSystem
                 this.action = action;
             }
 
-            public bool started => phase == InputActionPhase.Started;
             public bool performed => phase == InputActionPhase.Performed;
-            public bool canceled => phase == InputActionPhase.Canceled;
         }
     }
 }

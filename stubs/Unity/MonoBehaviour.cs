@@ -40,24 +40,11 @@ namespace UnityEngine
             return co;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null && routine.owner == this) routine.Stop();
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var co in coroutines.ToArray())
-                if (co.stack.Count > 0 && ReferenceEquals(co.stack.ToArray()[co.stack.Count - 1], routine)) co.Stop();
-        }
-
         public void StopAllCoroutines()
         {
             foreach (var co in coroutines.ToArray()) co.Stop();
             coroutines.Clear();
         }
-
-        public static void print(object message) => Console.WriteLine(message);
     }
 
     // Message methods (any access, declared on the class or a base), cached per type.
@@ -79,8 +66,6 @@ namespace UnityEngine
             }
             return methods[message];
         }
-
-        internal static bool Has(Component c, int message) => c is MonoBehaviour && Get(c.GetType(), message) != null;
 
         // Calls the message if the component has it; an exception is logged, as the engine does.
         internal static void Send(Component c, int message)
@@ -134,7 +119,6 @@ namespace UnityEngine
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     // Yielded, it runs as a nested routine: each frame MoveNext asks keepWaiting.
     public abstract class CustomYieldInstruction : IEnumerator
@@ -165,30 +149,5 @@ namespace UnityEngine
         public override void Reset() => until = -1f;
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) => this.predicate = predicate;
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) => this.predicate = predicate;
-        public override bool keepWaiting => predicate();
-    }
-
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone { get; internal set; } = true;
-        public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-        public event Action<AsyncOperation> completed
-        {
-            add => value?.Invoke(this);
-            remove { }
-        }
-    }
+    public class AsyncOperation : YieldInstruction { }
 }

@@ -50,8 +50,6 @@ namespace UnityEngine
 
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
 
-        public int GetInstanceID() => id;
-
         public override string ToString() => $"{name} ({GetType().FullName})";
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => id;
@@ -79,7 +77,6 @@ namespace UnityEngine
         }
 
         public static void DestroyImmediate(Object obj) => DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyNow(obj);
 
         internal static void DestroyNow(Object obj)
         {
@@ -113,16 +110,8 @@ namespace UnityEngine
         // ---- instantiation -------------------------------------------------------------------
 
         public static T Instantiate<T>(T original) where T : Object => Clone(original, null, false, default, default);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, false, default, default);
-        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
-        {
-            if (!instantiateInWorldSpace) return Clone(original, parent, false, default, default);
-            Transform src = original is GameObject g ? g.transform : (original as Component)?.transform;
-            return src == null ? Clone(original, parent, false, default, default) : Clone(original, parent, true, src.position, src.rotation);
-        }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Clone(original, null, true, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Clone(original, parent, true, position, rotation);
-        public static Object Instantiate(Object original) => Clone(original, null, false, default, default);
 
         static T Clone<T>(T original, Transform parent, bool placed, Vector3 position, Quaternion rotation) where T : Object
         {
@@ -247,21 +236,13 @@ namespace UnityEngine
         }
 
         public static T FindObjectOfType<T>() where T : Object => (T)Search(typeof(T), false).FirstOrDefault();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)Search(typeof(T), includeInactive).FirstOrDefault();
-        public static Object FindObjectOfType(Type type) => Search(type, false).FirstOrDefault();
-        public static Object FindObjectOfType(Type type, bool includeInactive) => Search(type, includeInactive).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
         public static T[] FindObjectsOfType<T>() where T : Object => Search(typeof(T), false).Cast<T>().ToArray();
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Search(typeof(T), includeInactive).Cast<T>().ToArray();
-        public static Object[] FindObjectsOfType(Type type) => Search(type, false).ToArray();
         public static Object[] FindObjectsOfType(Type type, bool includeInactive) => Search(type, includeInactive).ToArray();
 
         // The registry is in instance id order, so every result is sorted whatever the sort mode.
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
             => FindObjectsOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => FindObjectsOfType(type, false);
         public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode)
             => FindObjectsOfType(type, findObjectsInactive == FindObjectsInactive.Include);
     }

@@ -15,10 +15,6 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public int cullingMask = -1;
-        public float fieldOfView = 60f;
-        public float nearClipPlane = 0.3f;
-        public float farClipPlane = 1000f;
-        public float depth;
 
         // The first enabled, active camera tagged "MainCamera".
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.CompareTag("MainCamera"));
@@ -26,17 +22,12 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public bool enabled = true;
         public Material sharedMaterial;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public bool receiveShadows = true;
         public LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
         public MotionVectorGenerationMode motionVectorGenerationMode = MotionVectorGenerationMode.Object;
-
-        // The same material as sharedMaterial here (the engine would hand out a per-renderer copy).
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-        public Material[] sharedMaterials { get => sharedMaterial != null ? new[] { sharedMaterial } : new Material[0]; set => sharedMaterial = value.FirstOrDefault(); }
     }
 
     public class MeshRenderer : Renderer { }
@@ -44,7 +35,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public sealed class Mesh : Object
@@ -52,28 +42,10 @@ namespace UnityEngine
         public Vector3[] vertices = new Vector3[0];
         public Vector2[] uv = new Vector2[0];
         public int[] triangles = new int[0];
-        public Vector3[] normals = new Vector3[0];
         public bool IsDynamic { get; private set; }
-        public int vertexCount => vertices.Length;
 
         public void MarkDynamic() => IsDynamic = true;
         public void RecalculateBounds() { }
-
-        // Area-weighted vertex normals.
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[vertices.Length];
-            for (int i = 0; i + 2 < triangles.Length; i += 3)
-            {
-                int a = triangles[i], b = triangles[i + 1], c = triangles[i + 2];
-                var face = Vector3.Cross(vertices[b] - vertices[a], vertices[c] - vertices[a]);
-                n[a] += face; n[b] += face; n[c] += face;
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            normals = n;
-        }
-
-        public void Clear() { vertices = new Vector3[0]; uv = new Vector2[0]; triangles = new int[0]; normals = new Vector3[0]; }
     }
 
     public sealed class Shader : Object
@@ -105,23 +77,13 @@ namespace UnityEngine
             Keywords = new HashSet<string>(source.Keywords);
         }
 
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-
         // Every "_Name" property exists on the stand-in's shaders.
         public bool HasProperty(string name) => name != null && name.StartsWith("_");
 
         public void SetTexture(string name, Texture value) => Values[name] = value;
-        public Texture GetTexture(string name) => Values.TryGetValue(name, out var v) ? v as Texture : null;
         public void SetColor(string name, Color value) => Values[name] = value;
-        public Color GetColor(string name) => Values.TryGetValue(name, out var v) && v is Color c ? c : default;
         public void SetFloat(string name, float value) => Values[name] = value;
-        public float GetFloat(string name) => Values.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public void SetInt(string name, int value) => Values[name] = (float)value;
-        public int GetInt(string name) => (int)GetFloat(name);
         public void EnableKeyword(string keyword) => Keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => Keywords.Contains(keyword);
     }
 
     public class Texture : Object
@@ -138,8 +100,6 @@ namespace UnityEngine
         Color32[] pixels;
         public TextureFormat format { get; }
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width;
@@ -149,9 +109,6 @@ namespace UnityEngine
         }
 
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
-        public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
     }
 
@@ -171,21 +128,12 @@ namespace UnityEngine
         }
 
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
     }
 
-    public sealed class Sprite : Object
-    {
-        public Texture2D texture;
-    }
+    public sealed class Sprite : Object { }
 
-    public class Light : Behaviour
-    {
-        public float intensity = 1f;
-        public Color color = Color.white;
-        public float range = 10f;
-    }
+    public class Light : Behaviour { }
 
     public class Animator : Behaviour
     {
@@ -197,7 +145,6 @@ namespace UnityEngine
         public int CurrentState { get; private set; }
         public float CurrentNormalizedTime { get; private set; }
         public int UpdateCount { get; private set; }
-        public float speed = 1f;
 
         // FNV-1a over the UTF-16 code units.
         public static int StringToHash(string name)
@@ -214,24 +161,9 @@ namespace UnityEngine
         public bool HasState(int layerIndex, int stateID) => States.Contains(stateID);
 
         public void SetBool(string name, bool value) => Bools[StringToHash(name)] = value;
-        public void SetBool(int id, bool value) => Bools[id] = value;
-        public bool GetBool(string name) => GetBool(StringToHash(name));
-        public bool GetBool(int id) => Bools.TryGetValue(id, out var v) && v;
         public void SetInteger(string name, int value) => Integers[StringToHash(name)] = value;
-        public void SetInteger(int id, int value) => Integers[id] = value;
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
-        public int GetInteger(int id) => Integers.TryGetValue(id, out var v) ? v : 0;
-        public void SetFloat(string name, float value) => Floats[StringToHash(name)] = value;
-        public void SetFloat(int id, float value) => Floats[id] = value;
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
-        public float GetFloat(int id) => Floats.TryGetValue(id, out var v) ? v : 0f;
         public void SetTrigger(string name) => Triggers.Add(StringToHash(name));
-        public void SetTrigger(int id) => Triggers.Add(id);
         public void ResetTrigger(string name) => Triggers.Remove(StringToHash(name));
-        public void ResetTrigger(int id) => Triggers.Remove(id);
-        public bool IsTriggerSet(string name) => Triggers.Contains(StringToHash(name));
-
-        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => Play(StringToHash(stateName), layer, normalizedTime);
 
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
         {
@@ -250,7 +182,6 @@ namespace UnityEngine
         }
 
         public void Update(float deltaTime) => UpdateCount++;
-        public void Rebind() { Bools.Clear(); Integers.Clear(); Floats.Clear(); Triggers.Clear(); }
     }
 }
 

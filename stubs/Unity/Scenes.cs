@@ -25,10 +25,7 @@ namespace UnityEngine.SceneManagement
 
         public string name => data?.name;
         public int handle => data?.handle ?? 0;
-        public int buildIndex => -1;
-        public bool isLoaded => data != null && data.loaded;
         public bool IsValid() => data != null && data.loaded;
-        public int rootCount => GetRootGameObjects().Length;
 
         public GameObject[] GetRootGameObjects()
         {
@@ -41,8 +38,6 @@ namespace UnityEngine.SceneManagement
         public bool Equals(Scene other) => ReferenceEquals(data, other.data);
         public override bool Equals(object obj) => obj is Scene s && Equals(s);
         public override int GetHashCode() => handle;
-        public static bool operator ==(Scene a, Scene b) => a.Equals(b);
-        public static bool operator !=(Scene a, Scene b) => !a.Equals(b);
     }
 
     public static class SceneManager
@@ -72,8 +67,6 @@ namespace UnityEngine.SceneManagement
             activeSceneChanged = null;
         }
 
-        public static int sceneCount => loaded.Count;
-        public static Scene GetSceneAt(int index) => new Scene(loaded[index]);
         public static Scene GetActiveScene() => new Scene(active);
         public static Scene GetSceneByName(string name) => new Scene(loaded.FirstOrDefault(s => s.name == name));
 
@@ -86,8 +79,6 @@ namespace UnityEngine.SceneManagement
             return true;
         }
 
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-
         // Happens at once: a Single load unloads every other scene (not DontDestroyOnLoad) first.
         public static void LoadScene(string sceneName, LoadSceneMode mode)
         {
@@ -99,12 +90,6 @@ namespace UnityEngine.SceneManagement
             sceneLoaded?.Invoke(new Scene(scene), mode);
         }
 
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
-        {
-            LoadScene(sceneName, mode);
-            return new AsyncOperation();
-        }
-
         public static AsyncOperation UnloadSceneAsync(string sceneName)
         {
             var s = loaded.FirstOrDefault(x => x.name == sceneName);
@@ -112,15 +97,6 @@ namespace UnityEngine.SceneManagement
             Unload(s);
             return new AsyncOperation();
         }
-
-        public static AsyncOperation UnloadSceneAsync(Scene scene)
-        {
-            if (scene.data == null || !loaded.Contains(scene.data) || loaded.Count == 1) return null;
-            Unload(scene.data);
-            return new AsyncOperation();
-        }
-
-        public static bool UnloadScene(string sceneName) => UnloadSceneAsync(sceneName) != null;
 
         static void Unload(SceneData s)
         {
@@ -135,26 +111,6 @@ namespace UnityEngine.SceneManagement
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
-
-    public class UnityEvent
-    {
-        readonly List<UnityAction> listeners = new List<UnityAction>();
-        public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
-        public void Invoke() { foreach (var l in listeners.ToArray()) l(); }
-    }
-
-    public class UnityEvent<T0>
-    {
-        readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
-        public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
-        public void Invoke(T0 arg0) { foreach (var l in listeners.ToArray()) l(arg0); }
-    }
 }

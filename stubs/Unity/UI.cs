@@ -11,15 +11,6 @@ namespace UnityEngine
     {
         public RenderMode renderMode;
         public int sortingOrder;
-        public bool overrideSorting;
-        public Camera worldCamera;
-    }
-
-    public sealed class CanvasGroup : Behaviour
-    {
-        public float alpha = 1f;
-        public bool interactable = true;
-        public bool blocksRaycasts = true;
     }
 }
 
@@ -43,26 +34,14 @@ namespace UnityEngine.UI
     public class Image : MaskableGraphic
     {
         public Sprite sprite;
-        public float fillAmount = 1f;
     }
 
-    public class Selectable : UnityEngine.EventSystems.UIBehaviour
-    {
-        public bool interactable = true;
-    }
+    public class Selectable : UnityEngine.EventSystems.UIBehaviour { }
 }
 
 namespace TMPro
 {
     using UnityEngine.UI;
-
-    public abstract class TMP_Text : MaskableGraphic
-    {
-        public virtual string text { get; set; } = "";
-        public float fontSize = 36f;
-    }
-
-    public class TextMeshProUGUI : TMP_Text { }
 
     [UnityEngine.RequireComponent(typeof(UnityEngine.RectTransform))]
     public class TMP_InputField : Selectable
