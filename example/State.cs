@@ -39,6 +39,8 @@ namespace Example
             Console.WriteLine($"TV {(tv.tvOn ? "on" : "off")}, channel {tv.currentClip} at {tv.currentClipTime:0.0}s");
             foreach (ShipTeleporter t in UnityEngine.Object.FindObjectsOfType<ShipTeleporter>())
                 Console.WriteLine($"{(t.isInverseTeleporter ? "inverse teleporter" : "teleporter")}: {(t.buttonTrigger.interactable ? "ready" : $"cooling down {t.cooldownTime:0.0}s")}");
+            AudioSource speaker = sor.speakerAudioSource;
+            Console.WriteLine($"ship speaker {(speaker.isPlaying ? $"playing {speaker.clip.name} at {speaker.time:0.0}s" : "silent")}");
             Console.WriteLine($"radar target {sor.mapScreen.targetTransformIndex} ({sor.mapScreen.radarTargets[sor.mapScreen.targetTransformIndex].name})");
             string place = me.isPlayerDead ? $"dead ({me.causeOfDeath}{(me.deadBody != null ? ", body left" : ", no body")}), view at {me.spectateCameraPivot.position}"
                 : me.isInsideFactory ? "inside the building" : me.isInHangarShipRoom ? "in the ship" : "outside";

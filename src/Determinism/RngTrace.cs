@@ -23,9 +23,17 @@ namespace LethalZero.Determinism
         /// <summary>Read without the lock by LoopRng, so an idle trace costs nothing per draw.</summary>
         internal static bool Active => active;
 
-        /// <summary>Starts a new record. A round still open is ended first, so its line is not lost.</summary>
+        /// <summary>
+        /// Starts a new record. The same seed and level again (the level's generation after its
+        /// scene loaded) go on with the open record; another round still open is ended first, so
+        /// its line is not lost.
+        /// </summary>
         internal static void BeginRound(int mapSeed, int levelId)
         {
+            lock (Gate)
+            {
+                if (active && seed == mapSeed && level == levelId) return;
+            }
             EndRound();
             lock (Gate)
             {

@@ -128,7 +128,6 @@ public class StartOfRound : NetworkBehaviour
         beganLoadingNewLevel = true;
         inShipPhase = false;
         randomMapSeed = overrideRandomSeed ? overrideSeedNumber : seedPicker.Next(1, 100000000);
-        DisableShipSpeakerLocalClient();
         StartCoroutine(OpenShipDoors());
     }
 
@@ -198,6 +197,7 @@ public class StartOfRound : NetworkBehaviour
         shipHasLanded = false;
         shipIsLeaving = true;
         timeWhenShipStartedLeaving = Time.realtimeSinceStartup;
+        DisableShipSpeakerLocalClient();
         shipAnimator.SetTrigger("ShipLeave");
         StartCoroutine(TakeOff());
     }
