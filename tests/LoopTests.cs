@@ -128,6 +128,20 @@ namespace LethalZero.Tests
             Assert.Contains("Return by Death: loop 2 begins. " + recap, game.Log);
         }
 
+        // The ship's speech playing at the lever plays on from the same place when the day comes back.
+        [Fact]
+        public void ShipSpeakerResumesWhereTheCheckpointHeardIt()
+        {
+            using var game = new Game();
+            game.Run("wait 10", "lever");
+            AudioSource speaker = game.World.Round.speakerAudioSource;
+            float atLever = speaker.time;
+            game.Run("wait 6", "die blast", "wait 2.2");
+            Assert.True(speaker.isPlaying);
+            Assert.Equal(game.World.Round.shipIntroSpeechSFX, speaker.clip);
+            Assert.InRange(speaker.time, atLever, atLever + 0.5f);
+        }
+
         // A death that leaves no body holds the host's view at the point of death through the rewind.
         [Fact]
         public void BodilessDeathHoldsTheDeathView()
