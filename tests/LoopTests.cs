@@ -157,19 +157,32 @@ namespace LethalZero.Tests
             Assert.True(Game.Me.isInGameOverAnimation > 0f);
         }
 
-        // A game member missing switches only its own feature off, said once; any other exception is the caller's.
+        private static System.Exception poolFault;
+
+        private static bool ThrowPoolFault() => throw poolFault;
+
+        // A game member this build lacks switches only its own feature off, said once, and the rewind goes on;
+        // any other fault is the caller's to report.
         [Fact]
-        public void GameFeatureGoesOffOnlyForAMissingMember()
+        public void MissingGameMemberSwitchesOnlyItsFeatureOff()
         {
             using var game = new Game();
-            var feature = new GameFeature("restoring the test");
-            Assert.False(feature.Missing(new InvalidOperationException("boom")));
-            Assert.False(feature.Off);
-            Assert.True(feature.Missing(new MissingMethodException("Game.Method")));
-            Assert.True(feature.Missing(new MissingFieldException("Game.field")));
-            Assert.True(feature.Off);
-            Assert.Equal(1, game.Count("restoring the test is switched off"));
-            Assert.True(game.Logged("lacks Game.Method; restoring the test is switched off."));
+            var harmony = new HarmonyLib.Harmony("LethalZero.Tests");
+            harmony.Patch(typeof(StartOfRound).GetMethod(nameof(StartOfRound.ResetPooledObjects)),
+                prefix: new HarmonyLib.HarmonyMethod(typeof(LoopTests), nameof(ThrowPoolFault)));
+            try
+            {
+                game.Land();
+                poolFault = new InvalidOperationException("pool jammed");
+                game.Run("die gravity", "wait 16");
+                Assert.True(game.Logged("Pooled object reset failed: pool jammed"));
+                poolFault = new MissingMethodException("StartOfRound.ResetPooledObjects");
+                game.Run("die gravity", "wait 16", "die gravity", "wait 16");
+                Assert.Equal(1, game.Count("lacks StartOfRound.ResetPooledObjects; clearing pooled objects during a rewind is switched off."));
+                Assert.True(game.Logged("Loop 4: re-landing on 41 Alpha"));
+                Assert.Equal(6, Game.ShipItems().Length);
+            }
+            finally { harmony.UnpatchAll("LethalZero.Tests"); }
         }
 
         // The checkpoint sent to crewmates reads back with every field it was captured with.
