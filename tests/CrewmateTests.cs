@@ -67,18 +67,21 @@ namespace LethalZero.Tests
             Assert.True(Peer.Until(() => Game.Me.health == 80, 10f));
         }
 
-        [Fact]
-        public void CrewmateWithoutThePluginIsReportedAfterFifteenSeconds()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void HandshakeReportsOnlyACrewmateWithoutThePlugin(bool withPlugin)
         {
             int port = Peer.FreePort();
             using var game = new Game(host: port);
-            using var crewmate = new Peer("--join", port.ToString(), "--no-plugin");
+            using var crewmate = withPlugin ? new Peer("--join", port.ToString()) : new Peer("--join", port.ToString(), "--no-plugin");
             Assert.True(Peer.Until(() => NetworkManager.Singleton.ConnectedClientsIds.Count == 2));
-            Engine.Advance(14f);
+            Peer.Until(() => false, 2f); // time for a hello to arrive
+            Engine.Advance(12f);
             Assert.False(game.Logged("never answered"));
             Engine.Advance(2f);
-            Assert.True(game.Logged("Client 1 never answered the Lethal:Zero handshake."));
-            Assert.Contains(game.World.Hud.displayedTips, t => t.Contains("joined without Lethal:Zero"));
+            Assert.Equal(!withPlugin, game.Logged("Client 1 never answered the Lethal:Zero handshake."));
+            Assert.Equal(!withPlugin, game.World.Hud.displayedTips.Exists(t => t.Contains("joined without Lethal:Zero")));
         }
 
         [Fact]
