@@ -91,7 +91,7 @@ namespace BepInEx.Bootstrap
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { None = 0, Error = 2, Warning = 4, Info = 16, Debug = 32, All = 63 }
 
     public static class Logger
     {
@@ -125,10 +125,8 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) => SourceName = sourceName;
 
         public void Log(LogLevel level, object data) => Logger.Write(level, SourceName, data);
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
@@ -274,19 +272,6 @@ namespace BepInEx.Configuration
             finally { loading = false; }
             Save();
             return entry;
-        }
-
-        /// <summary>Reads the file again; entries take the values it now holds.</summary>
-        public void Reload()
-        {
-            Read();
-            loading = true;
-            try
-            {
-                foreach (ConfigEntryBase e in entries)
-                    if (fromFile.TryGetValue(e.Definition.ToString(), out string text)) e.SetSerializedValue(text);
-            }
-            finally { loading = false; }
         }
 
         internal void OnChanged()

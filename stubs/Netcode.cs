@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Invalid, None, Temp }
 }
 
 namespace Unity.Netcode
@@ -21,7 +21,6 @@ namespace Unity.Netcode
     public class NetworkClient
     {
         public ulong ClientId;
-        public NetworkObject PlayerObject;
     }
 
     public class NetworkManager : MonoBehaviour
@@ -32,7 +31,6 @@ namespace Unity.Netcode
 
         public bool IsServer { get; private set; }
         public bool IsClient { get; private set; }
-        public bool IsHost => IsServer && IsClient;
         public bool IsListening { get; private set; }
         public ulong LocalClientId { get; internal set; }
         public CustomMessagingManager CustomMessagingManager { get; private set; }
@@ -212,12 +210,8 @@ namespace Unity.Netcode
     {
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>(true);
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
-        public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
-        public bool IsClient => NetworkManager.Singleton != null && NetworkManager.Singleton.IsClient;
-        public bool IsHost => NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
-        public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
 
         public virtual void OnNetworkSpawn() { }
@@ -268,11 +262,6 @@ namespace Unity.Netcode
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate handler) => handlers[name] = handler;
 
-        public void UnregisterNamedMessageHandler(string name) => handlers.Remove(name);
-
-        public void SendNamedMessage(string name, ulong clientId, FastBufferWriter writer, NetworkDelivery delivery = NetworkDelivery.ReliableSequenced)
-            => SendNamedMessage(name, new[] { clientId }, writer, delivery);
-
         /// <summary>Each target gets the writer's bytes; only a connected peer can be reached.</summary>
         public void SendNamedMessage(string name, IReadOnlyList<ulong> clientIds, FastBufferWriter writer, NetworkDelivery delivery = NetworkDelivery.ReliableSequenced)
         {
@@ -298,8 +287,6 @@ namespace Unity.Netcode
             stream = new MemoryStream(size);
             this.maxSize = maxSize < size ? size : maxSize;
         }
-
-        public int Length => (int)stream.Length;
 
         /// <summary>A length-prefixed array; null is written as an empty one.</summary>
         public void WriteValueSafe(byte[] value)

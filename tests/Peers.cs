@@ -15,6 +15,7 @@ namespace LethalZero.Tests
     {
         private readonly Process process;
         private readonly StringBuilder output = new StringBuilder();
+        private readonly string configDir = Path.Combine(Path.GetTempPath(), "lethalzero-peer-" + Guid.NewGuid().ToString("N"));
 
         internal Peer(params string[] args)
         {
@@ -24,7 +25,7 @@ namespace LethalZero.Tests
             start.ArgumentList.Add(dll);
             foreach (string a in args) start.ArgumentList.Add(a);
             start.ArgumentList.Add("--config");
-            start.ArgumentList.Add(Path.Combine(Path.GetTempPath(), "lethalzero-peer-" + Guid.NewGuid().ToString("N")));
+            start.ArgumentList.Add(configDir);
             process = Process.Start(start);
             process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
             process.BeginOutputReadLine();
@@ -43,7 +44,9 @@ namespace LethalZero.Tests
         public void Dispose()
         {
             if (!process.HasExited) process.Kill(true);
+            process.WaitForExit();
             process.Dispose();
+            if (Directory.Exists(configDir)) Directory.Delete(configDir, true);
         }
 
         internal static int FreePort()

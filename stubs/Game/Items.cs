@@ -128,7 +128,6 @@ public class WalkieTalkie : GrabbableObject
     public Renderer mainObjectRenderer;
     public Material onMaterial;
     public Material offMaterial;
-    public bool speakingInWalkie;
     public bool listening;
 
     public override void ItemActivate(bool used, bool buttonDown = true)

@@ -94,7 +94,6 @@ public class ShipBuildModeManager : MonoBehaviour
 public class InteractTrigger : MonoBehaviour
 {
     public bool interactable = true;
-    public string hoverTip;
     public string animationString;
 }
 

@@ -44,7 +44,6 @@ namespace UnityEngine
     public static class Application
     {
         public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.BelowNormal;
-        public static string version => "1.0";
     }
 
     // The driver: each Step is one frame of the player loop.
