@@ -215,7 +215,6 @@ namespace Example
             {
                 if (!world.Enemies.TryGetValue(w[by + 1].ToLowerInvariant(), out EnemyType type)) return false;
                 GameObject go = UnityEngine.Object.Instantiate(world.EnemyPrefab, me.transform.position, Quaternion.identity);
-                go.SetActive(true);
                 var enemy = go.GetComponent<EnemyAI>();
                 enemy.enemyType = type;
                 enemy.inSpecialAnimationWithPlayer = me;

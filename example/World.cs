@@ -355,7 +355,6 @@ namespace Example
             for (int i = 0; i < 6; i++)
             {
                 GameObject go = Object.Instantiate(Items[i].spawnPrefab, ship.position + new Vector3(i * 0.5f - 1.5f, 0.2f, 1.5f), Quaternion.identity, ship);
-                go.SetActive(true);
                 GrabbableObject g = go.GetComponent<GrabbableObject>();
                 g.isInShipRoom = g.isInElevator = true;
                 g.scrapPersistedThroughRounds = true;
@@ -367,7 +366,6 @@ namespace Example
                 UnlockableItem u = Round.unlockablesList.unlockables[id];
                 if (!u.alreadyUnlocked && !u.hasBeenUnlockedByPlayer) continue;
                 GameObject go = Object.Instantiate(u.prefabObject, ship.position + new Vector3(3f, 0f, id), Quaternion.identity, ship);
-                go.SetActive(true);
                 go.GetComponent<NetworkObject>().Spawn();
                 Round.SpawnedShipUnlockables[id] = go;
                 if (u.unlockableType == 0) Round.suitsPlaced++;

@@ -221,7 +221,6 @@ namespace Unity.Netcode
                     var rotation = new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
                     if (!manager.Prefabs.TryGetValue(hash, out GameObject prefab)) break;
                     GameObject go = UnityEngine.Object.Instantiate(prefab, position, rotation);
-                    go.SetActive(true);
                     NetworkObject no = go.GetComponent<NetworkObject>();
                     no.IsSceneObject = false;
                     no.SpawnLocally(id, owner);

@@ -126,7 +126,6 @@ public class Terminal : NetworkBehaviour
         groupCredits -= item.creditsWorth;
         orderedItemsFromTerminal.Add(itemId);
         GameObject go = Instantiate(item.spawnPrefab, sor.elevatorTransform.position + Vector3.forward, Quaternion.identity, sor.elevatorTransform);
-        go.SetActive(true);
         GrabbableObject g = go.GetComponent<GrabbableObject>();
         g.isInShipRoom = g.isInElevator = true;
         go.GetComponent<NetworkObject>().Spawn();
@@ -141,7 +140,6 @@ public class Terminal : NetworkBehaviour
         if (groupCredits < price || sor.attachedVehicle != null) return;
         groupCredits -= price;
         GameObject go = Instantiate(sor.VehiclesList[vehicleId], sor.magnetPoint.position + sor.magnetPoint.forward * 5f, Quaternion.identity, RoundManager.Instance.VehiclesContainer);
-        go.SetActive(true);
         sor.attachedVehicle = go.GetComponent<VehicleController>();
         sor.attachedVehicle.NetworkObject.Spawn();
         sor.isObjectAttachedToMagnet = true;

@@ -120,7 +120,6 @@ namespace GameNetcodeStuff
             if (spawnBody && deadBodyPrefab != null)
             {
                 GameObject body = Instantiate(deadBodyPrefab, transform.position + positionOffset, transform.rotation);
-                body.SetActive(true);
                 deadBody = body.GetComponent<DeadBodyInfo>();
                 deadBody.playerScript = this;
                 deadBody.causeOfDeath = causeOfDeath;

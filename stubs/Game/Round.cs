@@ -109,7 +109,6 @@ public class RoundManager : NetworkBehaviour
             Item item = pool[AnomalyRandom.Next(pool.Count)];
             var at = new Vector3(LevelRandom.Next(-60, 60), -200f, LevelRandom.Next(-60, 60));
             GameObject go = Instantiate(item.spawnPrefab, at, Quaternion.identity);
-            go.SetActive(true);
             GrabbableObject g = go.GetComponent<GrabbableObject>();
             g.SetScrapValue(ScrapValuesRandom.Next(item.minValue, item.maxValue));
             g.isInFactory = true;

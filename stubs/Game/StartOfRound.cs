@@ -350,7 +350,6 @@ public class StartOfRound : NetworkBehaviour
         Vector3 at = u.hasBeenMoved ? u.placedPosition : elevatorTransform.position;
         if (u.unlockableType == 0 && suitPositions != null) at = suitPositions[Mathf.Min(suitsPlaced, suitPositions.Length - 1)].position;
         GameObject go = Instantiate(u.prefabObject, at, Quaternion.Euler(u.placedRotation), elevatorTransform);
-        go.SetActive(true);
         go.GetComponent<NetworkObject>().Spawn();
         SpawnedShipUnlockables[unlockableID] = go;
         if (u.unlockableType == 0) suitsPlaced++;
