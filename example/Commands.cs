@@ -85,7 +85,7 @@ namespace Example
         private static void PrintUsage(string verb)
         {
             var known = Usage.Where(u => u.Name == verb).ToList();
-            if (known.Count == 0) Console.WriteLine($"Unknown action '{verb}'. Actions:");
+            if (known.Count == 0 && verb != "help") Console.WriteLine($"Unknown action '{verb}'. Actions:");
             foreach (var (_, usage) in known.Count > 0 ? known : Usage.ToList()) Console.WriteLine("  " + usage);
         }
 
@@ -97,7 +97,7 @@ namespace Example
             StartOfRound sor = world.Round;
             switch (verb)
             {
-                case "help": PrintUsage("?"); return true;
+                case "help": PrintUsage(verb); return true;
                 case "state": State.Print(world); return true;
                 case "lever": UnityEngine.Object.FindObjectOfType<StartMatchLever>().PullLever(); return true;
                 case "route":

@@ -80,6 +80,22 @@ namespace LethalZero.Tests
             Assert.Equal(1, sor.suitsPlaced);
         }
 
+        // A death during the lever's take-off: the rewind stops the take-off, and the relanded day stays.
+        [Fact]
+        public void DeathDuringTakeOffRelandsTheDay()
+        {
+            using var game = new Game();
+            var sor = game.World.Round;
+            game.Land();
+            int seed = sor.randomMapSeed;
+            game.Run("spend 100", "lever", "wait 1", "die mauling", "wait 10");
+            Assert.True(sor.shipHasLanded);
+            Assert.Equal(seed, sor.randomMapSeed);
+            Assert.Equal(0, sor.gameStats.daysSpent);
+            Assert.Equal(900, game.World.Terminal.groupCredits);
+            Assert.Equal(6, Game.ShipItems().Length);
+        }
+
         // A death that is refused a rewind says why, and the day goes on without one.
         [Theory]
         [InlineData("config Enabled false;lever;wait 6", false, "disabled in config")]

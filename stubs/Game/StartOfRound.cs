@@ -202,10 +202,15 @@ public class StartOfRound : NetworkBehaviour
         StartCoroutine(TakeOff());
     }
 
+    /// <summary>The trigger takes the ship's animator into its leave animation; ShipHasLeft comes at the
+    /// animation's end, so a take-off whose animator was put into another state never gets there.</summary>
     private IEnumerator TakeOff()
     {
+        int leaving = Animator.StringToHash("ShipLeave");
+        shipAnimator.ResetTrigger("ShipLeave");
+        shipAnimator.Play(leaving, 0, 0f);
         yield return new WaitForSeconds(4f);
-        ShipHasLeft();
+        if (shipAnimator.CurrentState == leaving) ShipHasLeft();
     }
 
     /// <summary>Everyone: the ship is out of the atmosphere; the moon is unloaded.</summary>
