@@ -114,7 +114,11 @@ namespace Example
                     if (!Me.GrabObject(item)) Console.WriteLine("Your hands are full.");
                     return true;
                 case "drop": Me.DiscardHeldObject(); return true;
-                case "slot": Me.SwitchToItemSlot(Mathf.Clamp(Int(w[1]), 0, 3)); return true;
+                case "slot":
+                    int slot = Mathf.Clamp(Int(w[1]), 0, 3);
+                    Me.SwitchToItemSlot(slot);
+                    Me.SwitchToItemSlotServerRpc(slot);
+                    return true;
                 case "use":
                     GrabbableObject held = Me.ItemSlots[Me.currentItemSlot];
                     if (held == null) { Console.WriteLine("You hold nothing."); return true; }

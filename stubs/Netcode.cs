@@ -220,13 +220,13 @@ namespace Unity.Netcode
         [ThreadStatic] private static bool receiving;
 
         /// <summary>
-        /// The start of a ClientRpc's body: on the server the call goes on to every other client and runs here too
-        /// (false); a client never starts one itself (true: skip the body).
+        /// The start of a ClientRpc's body: on the server the call goes on to every client and runs here too (false),
+        /// also while the server handles a crewmate's ServerRpc; a client runs only the one it receives and never
+        /// starts one itself (true: skip the body).
         /// </summary>
         protected bool ClientRpcSkip(string method, params object[] args)
         {
-            if (receiving) return false;
-            if (!IsServer) return true;
+            if (!IsServer) return !receiving;
             NetworkManager.Singleton.Link?.SendRpc(this, method, args, toServer: false);
             return false;
         }

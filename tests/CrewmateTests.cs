@@ -41,9 +41,11 @@ namespace LethalZero.Tests
             using var host = HostElsewhere(out int port);
             using var game = new Game(join: port);
             Assert.True(Peer.Until(Joined));
+            game.Run("grab flashlight");
+            Peer.Until(() => false, 1f); // time for the grab to reach the host
             host.Send("lever");
             Assert.True(Peer.Until(() => game.World.Round.shipHasLanded));
-            game.Run("spend 300", "lights", "store 6");
+            game.Run("spend 300", "lights", "store 6", "drop");
             host.Send("die blast");
             Assert.True(Peer.Until(() => LoopManager.IsRewinding));
             Assert.True(Peer.Until(() => ReturnByDeathOverlay.Get().Alpha >= 1f, 10f));
@@ -54,6 +56,8 @@ namespace LethalZero.Tests
             Assert.False(game.World.Round.unlockablesList.unlockables[6].inStorage);
             Assert.Contains(Game.ShipItems(), g => g.itemProperties.itemName == "Gold bar" && g.scrapValue == 80);
             Assert.Equal(1f, AudioListener.volume);
+            Assert.IsType<FlashlightItem>(Game.Me.ItemSlots[0]);
+            Assert.True(host.Saw("(1 back into players' inventories)"));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 // Stand-in for the game's player and enemies (the game can't be had here): PlayerControllerB with health,
-// death (KillPlayer, DamagePlayer, the spectate view), reviving, carrying items in slots and the chat; the
-// enemy that can hold a player, its scan node and the dead body. Patched methods are never inlined.
+// death (KillPlayer, DamagePlayer, the spectate view), reviving, carrying items in slots (the owner's grab, drop
+// and slot switch reach every machine through the host's RPCs) and the chat; the enemy that can hold a player,
+// its scan node and the dead body. Patched methods are never inlined.
 using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -190,11 +191,32 @@ namespace GameNetcodeStuff
 
         // ----- carrying ----------------------------------------------------------------------------
 
-        /// <summary>Picks an item up into the current slot, or the first empty one.</summary>
+        /// <summary>The owner picks an item up into the current slot, or the first empty one; the host hands the
+        /// grab on to every other machine.</summary>
         public bool GrabObject(GrabbableObject item)
         {
             int slot = ItemSlots[currentItemSlot] == null ? currentItemSlot : System.Array.IndexOf(ItemSlots, null);
             if (slot < 0 || item.isHeld) return false;
+            TakeIntoSlot(item, slot);
+            GrabObjectServerRpc(item.NetworkObjectId, slot);
+            return true;
+        }
+
+        public void GrabObjectServerRpc(ulong itemId, int slot)
+        {
+            if (ServerRpcSkip(nameof(GrabObjectServerRpc), itemId, slot)) return;
+            GrabObjectClientRpc(itemId, slot);
+        }
+
+        public void GrabObjectClientRpc(ulong itemId, int slot)
+        {
+            if (ClientRpcSkip(nameof(GrabObjectClientRpc), itemId, slot) || IsOwner) return;
+            if (NetworkManager.Singleton.SpawnManager.SpawnedObjects.TryGetValue(itemId, out NetworkObject no))
+                TakeIntoSlot(no.GetComponent<GrabbableObject>(), slot);
+        }
+
+        private void TakeIntoSlot(GrabbableObject item, int slot)
+        {
             ItemSlots[slot] = item;
             item.playerHeldBy = this;
             item.isHeld = true;
@@ -206,11 +228,27 @@ namespace GameNetcodeStuff
             if (IsServer) item.heldByPlayerOnServer = true;
             carryWeight = Mathf.Clamp(carryWeight + (item.itemProperties.weight - 1f), 1f, 10f);
             holdingWalkieTalkie = ItemSlots[currentItemSlot] is WalkieTalkie;
-            return true;
         }
 
-        /// <summary>Drops the item in the current slot at the player's feet.</summary>
-        public void DiscardHeldObject() => DropSlot(currentItemSlot);
+        /// <summary>The owner drops the item in the current slot at the player's feet, and so does every other
+        /// machine.</summary>
+        public void DiscardHeldObject()
+        {
+            DropSlot(currentItemSlot);
+            DiscardHeldObjectServerRpc(currentItemSlot);
+        }
+
+        public void DiscardHeldObjectServerRpc(int slot)
+        {
+            if (ServerRpcSkip(nameof(DiscardHeldObjectServerRpc), slot)) return;
+            DiscardHeldObjectClientRpc(slot);
+        }
+
+        public void DiscardHeldObjectClientRpc(int slot)
+        {
+            if (ClientRpcSkip(nameof(DiscardHeldObjectClientRpc), slot) || IsOwner) return;
+            DropSlot(slot);
+        }
 
         private void DropSlot(int slot)
         {
@@ -264,6 +302,19 @@ namespace GameNetcodeStuff
             currentlyHeldObjectServer = held;
             if (held != null) { held.isPocketed = false; held.EnableItemMeshes(true); }
             holdingWalkieTalkie = held is WalkieTalkie;
+        }
+
+        /// <summary>The owner's slot switch, made on every other machine.</summary>
+        public void SwitchToItemSlotServerRpc(int slot)
+        {
+            if (ServerRpcSkip(nameof(SwitchToItemSlotServerRpc), slot)) return;
+            SwitchToItemSlotClientRpc(slot);
+        }
+
+        public void SwitchToItemSlotClientRpc(int slot)
+        {
+            if (ClientRpcSkip(nameof(SwitchToItemSlotClientRpc), slot) || IsOwner) return;
+            SwitchToItemSlot(slot);
         }
 
         public void ChangeHelmetLight(int lightNumber, bool enable = true)
