@@ -103,6 +103,7 @@ namespace LethalZero.Tests
         [InlineData("lever;wait 6", true, "challenge moon")]
         [InlineData("route 2;lever;wait 6", false, "at the Company")]
         [InlineData("config MaxLoopsPerDay 1;lever;wait 6;die gravity;wait 16", false, "loop limit of 1 reached")]
+        [InlineData("lever;wait 6;lever;wait 7", false, "the day is already over")]
         public void RefusedRewindSaysWhy(string setup, bool challenge, string reason)
         {
             using var game = new Game();

@@ -34,6 +34,11 @@ namespace LethalZero.Loop {
         /// checkpoint is taken.
         /// </summary>
         static bool hostDeathHandled;
+        /// <summary>
+        /// Set when the game's own end of round begins, which no rewind can take over any more. It is
+        /// cleared when a round generates.
+        /// </summary>
+        static bool roundEnding;
         static bool shipHasLeft;
         static bool fastRewind;
         /// <summary>
@@ -128,8 +133,12 @@ namespace LethalZero.Loop {
 
         internal static void OnRoundGenerating() {
             hostDeathHandled = false;
+            roundEnding = false;
             shipHasLeft = false;
         }
+
+        /// <summary>Prefix on StartOfRound.EndOfGame when no rewind is under way: the day is over.</summary>
+        internal static void OnRoundEnding() => roundEnding = true;
 
         /// <summary>Postfix on StartOfRound.ShipHasLeft. Returns false when the ship has already left during this rewind.</summary>
         internal static bool OnShipHasLeft() {
@@ -388,6 +397,7 @@ namespace LethalZero.Loop {
             if (!ZeroConfig.Enabled.Value) reason = "disabled in config";
             else if (sor == null || !sor.IsServer) reason = "not host";
             else if (sor.inShipPhase) reason = "in orbit";
+            else if (roundEnding) reason = "the day is already over";
             else if (Checkpoint == null) reason = "no checkpoint for this day";
             else if (Checkpoint.LevelId != sor.currentLevelID) reason = "checkpoint belongs to another moon";
             else if (sor.isChallengeFile && !ZeroConfig.LoopOnChallengeMoon.Value) reason = "challenge moon";

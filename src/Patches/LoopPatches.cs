@@ -181,6 +181,7 @@ internal static class LoopPatches
     {
         if (!LoopManager.IsRewinding)
         {
+            LoopManager.OnRoundEnding();
             return true;
         }
 
