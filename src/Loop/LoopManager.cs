@@ -89,12 +89,12 @@ namespace LethalZero.Loop {
         }
 
         internal static void Init() {
-            ZeroNet.On("LethalZero/Hello", OnHello);
-            ZeroNet.On("LethalZero/Checkpoint", (sender, r) => { if (FromServer(sender)) Client_OnCheckpoint(r); });
-            ZeroNet.On("LethalZero/RewindBegin", (sender, r) => { if (FromServer(sender)) Client_OnRewindBegin(r.ReadInt32()); });
-            ZeroNet.On("LethalZero/ShipLeave", (sender, r) => { if (!FromServer(sender)) return; Client_OnShipLeave(r.BaseStream.Position < r.BaseStream.Length && r.ReadBoolean()); });
-            ZeroNet.On("LethalZero/ItemSync", (sender, r) => { if (FromServer(sender)) Client_OnItemSync(r); });
-            ZeroNet.On("LethalZero/RewindEnd", (sender, r) => {
+            ZeroNet.On(ZeroNet.Hello, OnHello);
+            ZeroNet.On(ZeroNet.Checkpoint, (sender, r) => { if (FromServer(sender)) Client_OnCheckpoint(r); });
+            ZeroNet.On(ZeroNet.RewindBegin, (sender, r) => { if (FromServer(sender)) Client_OnRewindBegin(r.ReadInt32()); });
+            ZeroNet.On(ZeroNet.ShipLeave, (sender, r) => { if (!FromServer(sender)) return; Client_OnShipLeave(r.BaseStream.Position < r.BaseStream.Length && r.ReadBoolean()); });
+            ZeroNet.On(ZeroNet.ItemSync, (sender, r) => { if (FromServer(sender)) Client_OnItemSync(r); });
+            ZeroNet.On(ZeroNet.RewindEnd, (sender, r) => {
                 if (!FromServer(sender)) return;
                 int loop = r.ReadInt32();
                 bool relanding = r.BaseStream.Position >= r.BaseStream.Length || r.ReadBoolean();
@@ -127,7 +127,7 @@ namespace LethalZero.Loop {
             ZeroNet.EnsureRegistered();
 
             if (!sor.IsServer) {
-                ZeroNet.SendToServer("LethalZero/Hello", ZeroNet.Build(w => { w.Write(Version); w.Write(ProtocolVersion); }));
+                ZeroNet.SendToServer(ZeroNet.Hello, ZeroNet.Build(w => { w.Write(Version); w.Write(ProtocolVersion); }));
             }
         }
 
@@ -173,7 +173,7 @@ namespace LethalZero.Loop {
 
         static void Server_SendShipLeave(bool fast) {
             departureSent = true;
-            ZeroNet.SendToClients("LethalZero/ShipLeave", ZeroNet.Build(w => w.Write(fast)));
+            ZeroNet.SendToClients(ZeroNet.ShipLeave, ZeroNet.Build(w => w.Write(fast)));
             Client_OnShipLeave(fast);
         }
 
@@ -288,7 +288,7 @@ namespace LethalZero.Loop {
                     w.Write(i);
                 }
             });
-            ZeroNet.SendToClients("LethalZero/Checkpoint", msg);
+            ZeroNet.SendToClients(ZeroNet.Checkpoint, msg);
             Plugin.Log.LogInfo($"Checkpoint set: {sor.currentLevel.PlanetName}, seed {cp.Seed}, {cp.Items.Count} ship items, {cp.Credits} credits.");
         }
 
@@ -350,7 +350,7 @@ namespace LethalZero.Loop {
             catch (Exception ex) { Plugin.Log.LogWarning("Could not describe the host's death: " + ex.Message); }
             Plugin.Log.LogInfo($"Return by Death: loop {LoopNumber} begins. {recap}");
 
-            ZeroNet.SendToClients("LethalZero/RewindBegin", ZeroNet.Build(w => w.Write(LoopNumber)));
+            ZeroNet.SendToClients(ZeroNet.RewindBegin, ZeroNet.Build(w => w.Write(LoopNumber)));
             // The host reaches its own handler by calling it directly, because FromServer drops
             // messages on the server. The same pattern applies to ShipLeave and RewindEnd.
             Client_OnRewindBegin(LoopNumber);
@@ -649,7 +649,7 @@ namespace LethalZero.Loop {
             yield return null;
 
             byte[] itemSync = ShipRestorer.BuildItemSync(spawned, vehicle);
-            ZeroNet.SendToClients("LethalZero/ItemSync", itemSync);
+            ZeroNet.SendToClients(ZeroNet.ItemSync, itemSync);
             yield return ShipRestorer.ApplyItemSync(itemSync, cp, isServer: true);
             ShipRestorer.Server_RestoreRadarTarget(sor, cp);
 
@@ -684,7 +684,7 @@ namespace LethalZero.Loop {
         }
 
         static void Server_SendRewindEnd(bool relanding) {
-            ZeroNet.SendToClients("LethalZero/RewindEnd", ZeroNet.Build(w => { w.Write(LoopNumber); w.Write(relanding); }));
+            ZeroNet.SendToClients(ZeroNet.RewindEnd, ZeroNet.Build(w => { w.Write(LoopNumber); w.Write(relanding); }));
         }
 
         static void Client_OnItemSync(System.IO.BinaryReader r) {

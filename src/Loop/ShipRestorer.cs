@@ -1069,7 +1069,7 @@ internal static class ShipRestorer
                 }
 
                 // Only the owner sends the weight change.
-                if (((NetworkBehaviour)p).IsOwner)
+                if (p.IsOwner)
                     sor.SendChangedWeightEvent();
             }
             catch (Exception e)
@@ -1120,7 +1120,7 @@ internal static class ShipRestorer
         item.isInShipRoom = true;
 
         // The owner holds items on the local holder, everyone else on the server holder.
-        item.parentObject = ((NetworkBehaviour)p).IsOwner ? p.localItemHolder : p.serverItemHolder;
+        item.parentObject = p.IsOwner ? p.localItemHolder : p.serverItemHolder;
 
         item.EnablePhysics(false);
         item.isPocketed = true;
@@ -1133,7 +1133,7 @@ internal static class ShipRestorer
         // kept within 1 to 10.
         p.carryWeight = Mathf.Clamp(p.carryWeight + (item.itemProperties.weight - 1f), 1f, 10f);
 
-        if (((NetworkBehaviour)p).IsOwner && HUDManager.Instance != null)
+        if (p.IsOwner && HUDManager.Instance != null)
         {
             HUDManager hud = HUDManager.Instance;
             Image icon = pockets ? hud.itemOnlySlotIcon : hud.itemSlotIcons[slot];

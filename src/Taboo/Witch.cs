@@ -59,7 +59,7 @@ namespace LethalZero.Taboo
         }
 
         internal static void Init() =>
-            Net.ZeroNet.On("LethalZero/WitchHand", (sender, r) =>
+            Net.ZeroNet.On(Net.ZeroNet.WitchHand, (sender, r) =>
             {
                 // Accepts only messages from client id 0, the server. The server skips them
                 // because Server_Offend already ran Begin locally.
@@ -143,8 +143,8 @@ namespace LethalZero.Taboo
 
             // The server runs its own copy via the Begin call below, because the receive handler
             // ignores messages on the server.
-            Net.ZeroNet.SendToClients("LethalZero/WitchHand",
-                Net.ZeroNet.Build((Action<BinaryWriter>)hand.Write));
+            Net.ZeroNet.SendToClients(Net.ZeroNet.WitchHand,
+                Net.ZeroNet.Build(hand.Write));
             Begin(hand);
         }
         private static GameNetcodeStuff.PlayerControllerB NearestListener(

@@ -23,7 +23,7 @@ internal static class WitchFog
     /// About 2.937 m. Over 0.1–1.8 s the pocket shrinks from 11 m to this. A full heartbeat takes
     /// 0.2 m more, never below 0.5 m.
     /// </summary>
-    private static readonly float PocketClosed = 2.9f * Mathf.Cos(12f * Mathf.Deg2Rad) + 0.1f;
+    private static readonly float PocketClosed = WitchHand.PortalDistance * Mathf.Cos(WitchHand.ArmPitch * Mathf.Deg2Rad) + 0.1f;
     private static readonly Vector3 WispDrift = new Vector3(0.03f, 0.012f, -0.02f);
 
     private static GameObject root;
@@ -44,7 +44,7 @@ internal static class WitchFog
 
             // Built switched off and switched on once it is fully set up.
             root.SetActive(false);
-            root.transform.rotation = Quaternion.Euler(0f, taken.transform.eulerAngles.y + 35f, 0f);
+            root.transform.rotation = Quaternion.Euler(0f, taken.transform.eulerAngles.y + WitchHand.ArmYaw, 0f);
 
             fog = root.AddComponent<LocalVolumetricFog>();
 
