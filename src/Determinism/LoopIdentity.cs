@@ -207,8 +207,7 @@ namespace LethalZero.Determinism
             if (pinnedKeys.TryGetValue(no, out var pinned)) return pinned.Key;
             var hash = no.PrefabIdHash;
             // A null IsSceneObject counts as not a scene object.
-            var sceneObject = no.IsSceneObject ?? false;
-            if (sceneObject) return ZHash.Combine(TagSceneNet, hash);
+            if (no.IsSceneObject ?? false) return ZHash.Combine(TagSceneNet, hash);
             if (SpawnInfos.TryGetValue(no, out var info) && info.Round == roundToken)
                 return ZHash.Combine(ZHash.Combine(TagRoundNet, hash), (ulong)info.Ordinal);
             // Spawned outside the current round's tracking.

@@ -909,7 +909,7 @@ namespace LethalZero.Loop {
             if (ReviveCount.Off) return false;
             // The increment goes through a ref to the game's own counter, so the host counts
             // itself among the revived.
-            try { ref int revived = ref PlayersRevived(sor); revived++; return true; } catch (Exception ex) when (ReviveCount.Missing(ex)) { return false; }
+            try { PlayersRevived(sor)++; return true; } catch (Exception ex) when (ReviveCount.Missing(ex)) { return false; }
         }
 
         static bool TryGetPitch(PlayerControllerB player, out float pitch) {

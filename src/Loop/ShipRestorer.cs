@@ -199,11 +199,9 @@ internal static class ShipRestorer
         if (!IsValidSlot(p, rec.Slot))
             return null;
 
-        NetworkManager net = NetworkManager.Singleton;
-
         // The host's own id is not checked against ConnectedClients.
         if (p.actualClientId != NetworkManager.ServerClientId &&
-            !net.ConnectedClients.ContainsKey(p.actualClientId))
+            !NetworkManager.Singleton.ConnectedClients.ContainsKey(p.actualClientId))
             return null;
 
         return p;

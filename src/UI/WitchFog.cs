@@ -84,13 +84,12 @@ internal static class WitchFog
             return;
         }
 
-        var t = clipSeconds;
         root.transform.position = WitchHand.Heart(victim);
 
         var size = WitchHand.Size(victim);
 
         // The clear pocket closes in over time and opens a little with each beat.
-        var pocket = Mathf.Lerp(PocketAtFirst, PocketClosed, Smooth(0.1f, ClosesBy, t));
+        var pocket = Mathf.Lerp(PocketAtFirst, PocketClosed, Smooth(0.1f, ClosesBy, clipSeconds));
         pocket = Mathf.Max(0.5f, pocket - PocketPerBeat * Mathf.Clamp01(heartPulse));
 
         // The fade is the share of the box taken by the pocket edge: about 0.042 at 11 m and about
@@ -101,7 +100,7 @@ internal static class WitchFog
         fog.parameters.negativeFade = Vector3.one * pocketFade;
 
         // Within that pocket the fog thickens: thin at first, opaque by the time it closes in.
-        var thickness = Smooth(0f, GathersBy, t);
+        var thickness = Smooth(0f, GathersBy, clipSeconds);
         // At t = 0 the clear path is 100 × size metres, so the fog is almost invisible. From 1.2 s
         // it is 0.05 × size.
         fog.parameters.meanFreePath = Thickest * size / Mathf.Max(thickness, 0.0005f);
@@ -192,11 +191,9 @@ internal static class WitchFog
         var ty = Ease(fy - y0);
         var tz = Ease(fz - z0);
 
-        float Lerp2(float a, float b, float t) => Mathf.Lerp(a, b, t);
-
-        var z = Lerp2(Lerp2(At(x0, y0, z0), At(x0 + 1, y0, z0), tx), Lerp2(At(x0, y0 + 1, z0), At(x0 + 1, y0 + 1, z0), tx), ty);
-        var z1 = Lerp2(Lerp2(At(x0, y0, z0 + 1), At(x0 + 1, y0, z0 + 1), tx), Lerp2(At(x0, y0 + 1, z0 + 1), At(x0 + 1, y0 + 1, z0 + 1), tx), ty);
-        return Mathf.Lerp(z, z1, tz);
+        var atZ0 = Mathf.Lerp(Mathf.Lerp(At(x0, y0, z0), At(x0 + 1, y0, z0), tx), Mathf.Lerp(At(x0, y0 + 1, z0), At(x0 + 1, y0 + 1, z0), tx), ty);
+        var atZ1 = Mathf.Lerp(Mathf.Lerp(At(x0, y0, z0 + 1), At(x0 + 1, y0, z0 + 1), tx), Mathf.Lerp(At(x0, y0 + 1, z0 + 1), At(x0 + 1, y0 + 1, z0 + 1), tx), ty);
+        return Mathf.Lerp(atZ0, atZ1, tz);
     }
 
     private static float Ease(float k) => k * k * (3f - 2f * k);
