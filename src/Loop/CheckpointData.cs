@@ -82,7 +82,7 @@ internal sealed class CheckpointData
     internal bool TvOn;
     internal int TvClip = -1;
     internal float TvClipTime;
-    internal List<(int X, int Y, bool Value)> Toggles = new();
+    internal List<(int UnlockableId, int Trigger, bool Value)> Toggles = new();
     internal List<(ulong NetworkId, int Page)> FixedClipboardPages = new();
 
     internal int RadarTarget = -1;
@@ -217,9 +217,9 @@ internal sealed class CheckpointData
 
         ShipRestorer.CaptureTv(data);
 
-        foreach (var (x, y, obj) in ShipRestorer.ShipToggles(sor))
+        foreach (var (unlockableId, trigger, toggle) in ShipRestorer.ShipToggles(sor))
         {
-            data.Toggles.Add((x, y, obj.boolValue));
+            data.Toggles.Add((unlockableId, trigger, toggle.boolValue));
         }
 
         var screen = sor.mapScreen;
@@ -240,9 +240,9 @@ internal sealed class CheckpointData
             {
                 // Spawned clipboards that fail IsRestorableItem, such as scene objects, are not
                 // recreated. Only their page is kept, to be looked up later by network id.
-                if (g is ClipboardItem map && g.NetworkObject != null && g.NetworkObject.IsSpawned)
+                if (g is ClipboardItem clipboard && g.NetworkObject != null && g.NetworkObject.IsSpawned)
                 {
-                    data.FixedClipboardPages.Add((map.NetworkObjectId, map.currentPage));
+                    data.FixedClipboardPages.Add((clipboard.NetworkObjectId, clipboard.currentPage));
                 }
 
                 continue;
@@ -405,9 +405,9 @@ internal sealed class CheckpointData
         {
             // Pages are matched by network id, and ids not spawned now are skipped.
             if (manager != null && manager.SpawnManager.SpawnedObjects.TryGetValue(networkId, out var no) &&
-                no != null && no.TryGetComponent<ClipboardItem>(out var map))
+                no != null && no.TryGetComponent<ClipboardItem>(out var clipboard))
             {
-                ShipRestorer.SetClipboardPage(map, page);
+                ShipRestorer.SetClipboardPage(clipboard, page);
             }
         }
 
@@ -485,9 +485,9 @@ internal sealed class CheckpointData
         w.Write(TvClip);
         w.Write(TvClipTime);
         w.Write(Toggles.Count);
-        foreach (var (x, y, v) in Toggles)
+        foreach (var (unlockableId, trigger, value) in Toggles)
         {
-            w.Write(x); w.Write(y); w.Write(v);
+            w.Write(unlockableId); w.Write(trigger); w.Write(value);
         }
 
         w.Write(FixedClipboardPages.Count);

@@ -18,10 +18,10 @@ internal static class DeathRecap
 
         // While the Witch's hand is closing, it is named as the killer and the cause reads
         // "Crushed", whatever cause was passed.
-        bool hand = Taboo.Witch.HandIsClosing;
-        string? killer = hand ? "the Witch's hand" : Killer(player);
+        bool handClosing = Taboo.Witch.HandIsClosing;
+        string? killer = handClosing ? "the Witch's hand" : Killer(player);
         // With no killer, an unknown cause reads "Died" rather than "Killed".
-        string how = hand ? "Crushed" : How(cause, hasKiller: killer != null);
+        string how = handClosing ? "Crushed" : How(cause, hasKiller: killer != null);
         if (killer != null)
         {
             how += " by " + killer;

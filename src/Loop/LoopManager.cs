@@ -140,7 +140,7 @@ namespace LethalZero.Loop {
         /// <summary>Prefix on StartOfRound.EndOfGame when no rewind is under way: the day is over.</summary>
         internal static void OnRoundEnding() => roundEnding = true;
 
-        /// <summary>Postfix on StartOfRound.ShipHasLeft. Returns false when the ship has already left during this rewind.</summary>
+        /// <summary>Prefix on StartOfRound.ShipHasLeft. Returns false when the ship has already left during this rewind.</summary>
         internal static bool OnShipHasLeft() {
             // A second ShipHasLeft in the same rewind is refused. The flag is cleared only in
             // OnRoundGenerating and Server_BeforeStartGame, so each rewind unloads the moon once.
@@ -295,15 +295,15 @@ namespace LethalZero.Loop {
         /// <summary>Client: a host's checkpoint for today.</summary>
         static void Client_OnCheckpoint(BinaryReader r) {
             // The protocol number comes first. On a mismatch, nothing after it is read.
-            int host = r.ReadInt32();
+            int hostProtocol = r.ReadInt32();
             // A different protocol means a checkpoint this machine cannot read.
-            if (host != ProtocolVersion) {
+            if (hostProtocol != ProtocolVersion) {
                 // Clearing the checkpoint means this client still follows rewinds but never
                 // restores its ship. The warning shows once per session.
                 Checkpoint = null;
                 if (!warnedProtocol) {
                     warnedProtocol = true;
-                    Plugin.Log.LogWarning($"The host runs a Lethal:Zero version this one can't read (protocol {host}, this machine {ProtocolVersion}); ignoring its checkpoints.");
+                    Plugin.Log.LogWarning($"The host runs a Lethal:Zero version this one can't read (protocol {hostProtocol}, this machine {ProtocolVersion}); ignoring its checkpoints.");
                     Hud.Tip("Lethal:Zero", "The host runs a different Lethal:Zero version. You will follow their loops, but your ship won't be restored.", true);
                 }
                 return;
@@ -333,8 +333,8 @@ namespace LethalZero.Loop {
 
             // hostDeathHandled stays true even when no rewind is allowed, so Tick does not retry
             // the same death every frame.
-            if (!Server_CanRewind(out string skip)) {
-                Plugin.Log.LogInfo("Host died; no Return by Death (" + skip + ").");
+            if (!Server_CanRewind(out string reason)) {
+                Plugin.Log.LogInfo("Host died; no Return by Death (" + reason + ").");
                 return;
             }
 
@@ -716,7 +716,7 @@ namespace LethalZero.Loop {
                     wakeDeadline = Time.realtimeSinceStartup + WakeTimeoutSeconds;
                     leverAt = Time.realtimeSinceStartup - rewindStartedAt;
                     // The screen stays black until OnLevelReady or the wake deadline in Tick.
-                    return; // the screen stays black until the moon has actually loaded
+                    return;
                 }
             }
             Wake(fromBlack: wasRewinding || wakePending, withSounds: false);
@@ -837,16 +837,16 @@ namespace LethalZero.Loop {
 
         static void OnHello(ulong sender, BinaryReader r) {
             if (!ZeroNet.IsServer) return;
-            string v = CleanVersion(r.ReadString());
+            string clientVersion = CleanVersion(r.ReadString());
             // v1 clients send nothing after the version.
             int protocol = r.BaseStream.Position < r.BaseStream.Length ? r.ReadInt32() : 1;
             HelloReceived.Add(sender);
             if (protocol != ProtocolVersion) {
-                Plugin.Log.LogWarning($"Client {sender} runs Lethal:Zero {v} (protocol {protocol}); the host runs {Version} (protocol {ProtocolVersion}).");
-                Hud.Tip("Lethal:Zero", $"A crewmate runs version {v} (you: {Version}), which can't read your checkpoints. They will rewind with you, but their ship won't be restored.", true);
-            } else if (v != Version) {
-                Plugin.Log.LogWarning($"Client {sender} runs Lethal:Zero {v}, host runs {Version}.");
-                Hud.Tip("Lethal:Zero", $"A crewmate runs version {v} (you: {Version}). Loops may desync.", true);
+                Plugin.Log.LogWarning($"Client {sender} runs Lethal:Zero {clientVersion} (protocol {protocol}); the host runs {Version} (protocol {ProtocolVersion}).");
+                Hud.Tip("Lethal:Zero", $"A crewmate runs version {clientVersion} (you: {Version}), which can't read your checkpoints. They will rewind with you, but their ship won't be restored.", true);
+            } else if (clientVersion != Version) {
+                Plugin.Log.LogWarning($"Client {sender} runs Lethal:Zero {clientVersion}, host runs {Version}.");
+                Hud.Tip("Lethal:Zero", $"A crewmate runs version {clientVersion} (you: {Version}). Loops may desync.", true);
             }
         }
 

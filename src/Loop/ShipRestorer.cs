@@ -536,14 +536,14 @@ internal static class ShipRestorer
             foreach ((int unlockableId, int trigger, bool value) in cp.Toggles)
                 wanted[(unlockableId, trigger)] = value;
 
-            foreach ((int unlockableId, int trigger, AnimatedObjectTrigger switch_) in ShipToggles(sor))
+            foreach ((int unlockableId, int trigger, AnimatedObjectTrigger toggle) in ShipToggles(sor))
             {
                 if (!wanted.TryGetValue((unlockableId, trigger), out bool value))
                     continue;
 
                 // Local only: every side runs this itself.
-                if (switch_.boolValue != value && switch_.gameObject.activeInHierarchy)
-                    switch_.SetBoolOnClientOnly(value);
+                if (toggle.boolValue != value && toggle.gameObject.activeInHierarchy)
+                    toggle.SetBoolOnClientOnly(value);
             }
         }
         catch (Exception e)
@@ -911,16 +911,16 @@ internal static class ShipRestorer
     /// </summary>
     static void ResumeBoombox(BoomboxItem boombox, ItemRecord rec)
     {
-        AudioSource player = boombox.boomboxAudio;
-        if (player == null || boombox.musicAudios == null || boombox.musicAudios.Length == 0) return;
+        AudioSource audio = boombox.boomboxAudio;
+        if (audio == null || boombox.musicAudios == null || boombox.musicAudios.Length == 0) return;
 
         AudioClip clip = boombox.musicAudios[Mathf.Clamp(rec.Detail, 0, boombox.musicAudios.Length - 1)];
         if (clip == null) return;
 
-        player.clip = clip;
-        player.pitch = 1f;
-        player.time = Mathf.Clamp(rec.DetailTime, 0f, Mathf.Max(0f, clip.length - 0.1f));
-        player.Play();
+        audio.clip = clip;
+        audio.pitch = 1f;
+        audio.time = Mathf.Clamp(rec.DetailTime, 0f, Mathf.Max(0f, clip.length - 0.1f));
+        audio.Play();
         boombox.isBeingUsed = true;
         boombox.isPlayingMusic = true;
     }
@@ -1100,13 +1100,13 @@ internal static class ShipRestorer
     {
         if (!IsValidSlot(p, slot)) return false;
 
-        bool pockets = slot == ItemOnlySlotIndex;
-        GrabbableObject occupant = pockets ? p.ItemOnlySlot : p.ItemSlots[slot];
+        bool itemOnlySlot = slot == ItemOnlySlotIndex;
+        GrabbableObject occupant = itemOnlySlot ? p.ItemOnlySlot : p.ItemSlots[slot];
 
         // The same item already in the slot counts as success.
         if (occupant != null && occupant != item) return false;
 
-        if (pockets) p.ItemOnlySlot = item;
+        if (itemOnlySlot) p.ItemOnlySlot = item;
         else p.ItemSlots[slot] = item;
 
         item.playerHeldBy = p;
@@ -1134,7 +1134,7 @@ internal static class ShipRestorer
         if (p.IsOwner && HUDManager.Instance != null)
         {
             HUDManager hud = HUDManager.Instance;
-            Image icon = pockets ? hud.itemOnlySlotIcon : hud.itemSlotIcons[slot];
+            Image icon = itemOnlySlot ? hud.itemOnlySlotIcon : hud.itemSlotIcons[slot];
             icon.sprite = item.itemProperties.itemIcon;
             icon.enabled = true;
         }

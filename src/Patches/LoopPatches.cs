@@ -66,8 +66,8 @@ internal static class LoopPatches
         __state = new SeedOverride
         {
             Active = true,
-            Flag = __instance.overrideRandomSeed,
-            Number = __instance.overrideSeedNumber,
+            OverrideRandomSeed = __instance.overrideRandomSeed,
+            OverrideSeedNumber = __instance.overrideSeedNumber,
         };
 
         // Active is set before this try, so the postfix still restores the override and runs its
@@ -95,8 +95,8 @@ internal static class LoopPatches
 
         // Whatever the override held before the lever is restored, so a value set during this
         // start does not carry into later starts.
-        __instance.overrideRandomSeed = __state.Flag;
-        __instance.overrideSeedNumber = __state.Number;
+        __instance.overrideRandomSeed = __state.OverrideRandomSeed;
+        __instance.overrideSeedNumber = __state.OverrideSeedNumber;
 
         try
         {
@@ -443,8 +443,8 @@ internal static class LoopPatches
         /// Default false: the prefix took no checkpoint and the postfix must skip.
         /// </summary>
         internal bool Active;
-        internal bool Flag;
-        internal int Number;
+        internal bool OverrideRandomSeed;
+        internal int OverrideSeedNumber;
     }
 }
 

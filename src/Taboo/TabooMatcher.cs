@@ -88,10 +88,10 @@ namespace LethalZero.Taboo
                 var sb = new StringBuilder(plain.Length);
                 // Offsets in compact where each word of plain begins, so compact matches can still
                 // be held to word starts.
-                var wordStart = new HashSet<int>();
+                var wordStarts = new HashSet<int>();
                 foreach (string w in plain.Split(' '))
                 {
-                    wordStart.Add(sb.Length);
+                    wordStarts.Add(sb.Length);
                     sb.Append(w);
                 }
                 string compact = sb.ToString();
@@ -102,7 +102,7 @@ namespace LethalZero.Taboo
                     // Multi-word phrases are also matched with spaces removed, so the phrase "foo
                     // bar" catches "foobar" and "foob ar".
                     if (phrase.Compact != null &&
-                        ContainsAtWordStart(compact, wordStart, phrase.Compact)) return true;
+                        ContainsAtWordStart(compact, wordStarts, phrase.Compact)) return true;
                 }
             }
 

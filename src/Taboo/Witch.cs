@@ -117,7 +117,7 @@ namespace LethalZero.Taboo
                 CanKill = ZeroConfig.TabooCanKill.Value
             };
 
-            string smiter = null;
+            string victimName = null;
             // The hand can pass to a listener only from the second strike and outside ship phase;
             // if none qualifies, the host stays the victim.
             if (thisStrike >= 2 && !sor.inShipPhase &&
@@ -127,7 +127,7 @@ namespace LethalZero.Taboo
                 if (target != null)
                 {
                     hand.Victim = target.playerClientId;
-                    smiter = string.IsNullOrEmpty(target.playerUsername)
+                    victimName = string.IsNullOrEmpty(target.playerUsername)
                         ? "a crewmate"
                         : target.playerUsername;
                 }
@@ -138,7 +138,7 @@ namespace LethalZero.Taboo
             busyUntil = Time.realtimeSinceStartup + hand.Seconds + Cooldown;
             Plugin.Log.LogInfo(
                 $"Taboo broken via {channel} (strike {thisStrike}): " +
-                $"{(smiter != null ? "the hand takes " + smiter : "the hand takes the host")}, " +
+                $"{(victimName != null ? "the hand takes " + victimName : "the hand takes the host")}, " +
                 (hand.Lethal ? "lethal" : hand.Damage + " damage") + ".");
 
             // The server runs its own copy via the Begin call below, because the receive handler

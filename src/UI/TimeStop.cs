@@ -180,10 +180,10 @@ internal static class TimeStop
                 volume.sharedProfile = profile;
             }
 
-            var active = Object.FindObjectsOfType<Volume>().FirstOrDefault(v => v != volume && v.isGlobal);
+            var gameVolume = Object.FindObjectsOfType<Volume>().FirstOrDefault(v => v != volume && v.isGlobal);
             // Takes the layer of another global volume, so cameras that filter volumes by layer
             // pick this one up too.
-            if (active != null) volume.gameObject.layer = active.gameObject.layer;
+            if (gameVolume != null) volume.gameObject.layer = gameVolume.gameObject.layer;
         }
         catch (Exception e)
         {
